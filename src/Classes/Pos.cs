@@ -1,0 +1,1125 @@
+using POS_PC_v3;
+using Sadad.PcPos.Core;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Payment.Gateway;
+using PosTerminalClient;
+using Support;
+using SSP1126.PcPos.BaseClasses;
+using SSP1126.PcPos.Infrastructure;
+using PosInterface;
+using Newtonsoft.Json;
+using VPCPOS;
+using System.Linq;
+
+namespace ValdaLor.Classes
+{
+    public class Pos : ITransactionDoneHandler
+    {
+        public int ID;
+        public string Name;
+        public int PSPID;
+        public int DeviceID;
+        public int BankID;
+        public string Terminal;
+        public string Acceptor;
+        public string IP;
+        public string Com;
+        public int ConType;
+        public int MethodID;
+        public int Default;
+        public bool Status;
+        public string OutputFile;
+
+        static int PCPoSID = 0;
+        static int VeriunetID = 0;
+
+        PcPosFactory newPerson;
+        PCPos mPOS17000;
+
+        GatewayClient myMADAPos;
+        System.Windows.Forms.Timer timer;
+        FileSystemWatcher w;
+        FileSystemWatcher resultWatcher;
+        private string baseDir = Streams.DMGPfGe0kX(-230882726 ^ 158018869 ^ -78236923);
+        private string outputDir = Streams.DMGPfGe0kX(unchecked(-544310934 + -1609044239) ^ 2141615339);
+
+        public delegate void ResultReceivedHandler(string res);
+        public event ResultReceivedHandler ResultReceived;
+
+        public static bool HasInitPos = false;
+        public static Pos CurrentPos;
+        public static string[] MethodList = new string[] {
+            Streams.DMGPfGe0kX(-2056897651 ^ -2056910197),
+            Streams.DMGPfGe0kX(-911809716 << 6 ^ 1773724196),
+            Streams.DMGPfGe0kX((1188345144 + -128940582) ^ 1059392090),
+        };
+        public static PosDevice[] PosDeviceList = new PosDevice[]
+        {
+            new PosDevice( 1, Streams.DMGPfGe0kX(123960446 ^ 123948306) ),
+            new PosDevice( 2, Streams.DMGPfGe0kX(229109818 ^ 229097894) ),
+            new PosDevice( 3, Streams.DMGPfGe0kX(1024733281 ^ 1024721315) ),
+            new PosDevice( 4, Streams.DMGPfGe0kX(-120117336 ^ -120121784) ),
+            new PosDevice( 5, Streams.DMGPfGe0kX(596724997 ^ 596737815) ),
+            new PosDevice( 6, Streams.DMGPfGe0kX(unchecked(965226815 + 1306281608) ^ -2023471737) ),
+            new PosDevice( 7, Streams.DMGPfGe0kX(-885032977 ^ -885045863) ),
+            new PosDevice( 8, Streams.DMGPfGe0kX(-458180584 ^ -458192254) ),
+        };
+
+        public Pos() : this(0, "") { }
+        public Pos(int id, string name)
+        {
+            ID = id;
+            Name = name;
+
+            timer = new System.Windows.Forms.Timer();
+            timer.Interval = 60000;
+            timer.Tick += Timer_Tick;
+
+            this.newPerson = new PcPosFactory();
+            this.newPerson.PosResultReceived += PassPosResultMessage;
+
+            this.mPOS17000 = new PCPos(17000);
+            this.mPOS17000.ListenPos(this);
+
+            this.myMADAPos = new GatewayClient();
+            this.myMADAPos.AddResponseReceived(new GatewayClient.ResponseHandler(MassageToPos));
+        }
+
+        public static Pos CreateCopy()
+        {
+            if (CurrentPos == null)
+            {
+                return new Pos();
+            }
+
+            return new Pos()
+            {
+                ID = CurrentPos.ID,
+                Name = CurrentPos.Name,
+                MethodID = CurrentPos.MethodID,
+                PSPID = CurrentPos.PSPID,
+                DeviceID = CurrentPos.DeviceID,
+                ConType = CurrentPos.ConType,
+                IP = CurrentPos.IP,
+                Com = CurrentPos.Com,
+                Terminal = CurrentPos.Terminal,
+                BankID = CurrentPos.BankID,
+                Default = CurrentPos.Default,
+                Status = CurrentPos.Status
+            };
+        }
+
+        public static Pos CreateCopy(Pos pos)
+        {
+            return new Pos()
+            {
+                ID = pos.ID,
+                Name = pos.Name,
+                MethodID = pos.MethodID,
+                PSPID = pos.PSPID,
+                DeviceID = pos.DeviceID,
+                ConType = pos.ConType,
+                IP = pos.IP,
+                Com = pos.Com,
+                Terminal = pos.Terminal,
+                BankID = pos.BankID,
+                Default = pos.Default,
+                Status = pos.Status
+            };
+        }
+
+        private void ReturnResult(string o)
+        {
+            timer.Stop();
+            if (ResultReceived != null)
+            {
+                if (String.IsNullOrEmpty(o))
+                {
+                    ResultReceived("");
+                }
+                else
+                {
+                    ResultReceived(GetResultText(o));
+                }
+            }
+        }
+
+        private string GetResultText(string o)
+        {
+            o = o.ToLower();
+
+            int index = o.IndexOf(Streams.DMGPfGe0kX(-559778097 ^ -559781321));
+            if (index >= 0)
+            {
+                o = o.Substring(index + 5);
+                int end = o.IndexOf(Streams.DMGPfGe0kX(1938642395 ^ 1938639069));
+                if (end >= 0)
+                {
+                    o = o.Substring(0, end);
+                }
+            }
+
+            return o.Trim();
+        }
+
+        private void Timer_Tick(object sender, EventArgs e)
+        {
+            ReturnResult(Streams.DMGPfGe0kX(-692314142 ^ -692321554));
+        }
+
+        public void PosSend(double price)
+        {
+            if (ConType == 1 || ConType == 3)
+            {
+                if (String.IsNullOrEmpty(IP))
+                {
+                    ReturnResult(Streams.DMGPfGe0kX(1024733281 ^ 1024732481));
+                    return;
+                }
+
+            }
+            else if (ConType == 2 || ConType == 4)
+            {
+                if (String.IsNullOrEmpty(Com))
+                {
+                    ReturnResult(Streams.DMGPfGe0kX(~-1800496925 ^ 1800501848));
+                    return;
+                }
+
+                if (SerialPort.GetPortNames().Length == 0)
+                {
+                    ReturnResult(Streams.DMGPfGe0kX(-1136629944 ^ -1136625118));
+                    return;
+                }
+            }
+            else
+            {
+                ReturnResult(Streams.DMGPfGe0kX(-230882726 ^ 158018869 ^ -78236983));
+                return;
+            }
+
+            if (price <= -1 && DeviceID != 1)
+            {
+                price = 10000;
+            }
+
+            int func = DeviceID == 3 || DeviceID == 4 ? 1 : MethodID;
+
+            switch (func)
+            {
+                case 1:
+                    {
+                        SendToPOSByPlugin(price);
+                        break;
+                    }
+
+                case 2:
+                    {
+                        OutputFile = string.Format(Streams.DMGPfGe0kX(-89216542 ^ -188390015 ^ 241947065), PCPoSID);
+                        PCPoSID = (PCPoSID + 1) % 10;
+                        SendByProcess(price, Streams.DMGPfGe0kX(-749442539 ^ -749439001));
+                        break;
+                    }
+
+                case 3:
+                    {
+                        OutputFile = string.Format(Streams.DMGPfGe0kX(1571086868 ^ 1571093504), VeriunetID);
+                        VeriunetID = (VeriunetID + 1) % 10;
+                        SendByProcess(price, Streams.DMGPfGe0kX(-458180584 ^ -458185164));
+                        break;
+                    }
+
+                default:
+                    {
+                        ReturnResult(Streams.DMGPfGe0kX(-1623384179 ^ -1623391805));
+                        break;
+                    }
+            }
+        }
+
+        private void SendToPOSByPlugin(double o)
+        {
+            switch (DeviceID)
+            {
+                case 1:
+                    {
+                        SendToAds(o);
+                        break;
+                    }
+
+                case 2:
+                    {
+                        Sendto17000(o);
+                        break;
+                    }
+
+                case 3:
+                    {
+                        if (ConType == 1 || ConType == 2)
+                        {
+                            SendToVeriunet(o);
+                        }
+                        else if (ConType == 3)
+                        {
+                            SendToPC28580(o);
+                        }
+
+                        break;
+                    }
+
+                case 4:
+                    {
+                        if (ConType == 1 || ConType == 2)
+                        {
+                            SendToPCPOS(o);
+                        }
+                        else if (ConType == 3 || ConType == 4)
+                        {
+                            SendToMada(o);
+                        }
+
+                        break;
+                    }
+
+                case 5:
+                    {
+                        SendToSadad(o);
+                        break;
+                    }
+
+                case 6:
+                    {
+                        SendToPcPOS(o);
+                        break;
+                    }
+
+                case 7:
+                    {
+                        SendToWP1120(o);
+                        break;
+                    }
+
+                case 8:
+                    {
+                        SendToVPCPOS(o);
+                        break;
+                    }
+            }
+        }
+
+        private void SendByProcess(double o, string s)
+        {
+            Terminal = Terminal + (String.IsNullOrEmpty(Terminal) ? Streams.DMGPfGe0kX((-439142133 + 1152041428) ^ 712899231) : "");
+            IP = IP + (String.IsNullOrEmpty(IP) ? Streams.DMGPfGe0kX(-230882726 ^ 158018869 ^ -78237905) : "");
+            Com = Com + (String.IsNullOrEmpty(Com) ? Streams.DMGPfGe0kX(-424657008 ^ -424656944) : "");
+
+            w = new FileSystemWatcher
+            {
+                Path = Path.GetDirectoryName(Application.ExecutablePath),
+                Filter = Path.GetFileName(OutputFile),
+                EnableRaisingEvents = true
+            };
+            w.Changed += W_Changed;
+
+            Process Proc = new Process();
+            Proc.StartInfo = new ProcessStartInfo()
+            {
+                FileName = s,
+                Arguments = string.Format(Streams.DMGPfGe0kX(739417590 ^ 739410806), new Object[]
+                {
+                    PSPID,
+                    DeviceID,
+                    Terminal,
+                    ConType,
+                    IP,
+                    Com,
+                    o.ToString(),
+                    OutputFile
+                }),
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+
+            try
+            {
+                Proc.Start();
+            }
+            catch (Exception e)
+            {
+                ReturnResult(e.Message);
+                return;
+            }
+
+            timer.Start();
+        }
+
+        private void W_Changed(object sender, FileSystemEventArgs e)
+        {
+            string res = "";
+            try
+            {
+                StreamReader rd = new StreamReader(OutputFile);
+                res = rd.ReadToEnd().Replace(Streams.DMGPfGe0kX(-1329276134 << 3 ^ -2044274120), "");
+                rd.Close();
+            }
+            catch (Exception e2)
+            {
+                res = e2.Message;
+            }
+            finally
+            {
+                timer.Stop();
+                ReturnResult(res);
+
+                try
+                {
+                    File.Delete(OutputFile);
+                } catch { }
+            }
+        }
+
+        private string[] GetIPPort(string o)
+        {
+            return IP.Contains(Streams.DMGPfGe0kX(-1824772695 ^ -1824771221)) ? o.Split(':') : new string[] { o };
+        }
+
+        private void SendToAds(double o)
+        {
+            PurchaseWorker obj = new PurchaseWorker();
+            obj.Amount = o;
+            obj.Owner = this;
+
+            if (ConType == 1)
+            {
+                newPerson.SetLan(IP);
+            }
+            else if (ConType == 2)
+            {
+                newPerson.SetCom(Com);
+            }
+
+            newPerson.Initialization(SSP1126.PcPos.Infrastructure.ResponseLanguage.Persian, 3, SSP1126.PcPos.Infrastructure.AsyncType.Async);
+
+            Thread mm = new Thread(obj.RunPurchase);
+            mm.Start();
+        }
+
+        private void PassPosResultMessage(SSP1126.PcPos.Infrastructure.PosResult value)
+        {
+            ReturnResult(value.ResponseDescription);
+        }
+
+        private void Sendto17000(double o)
+        {
+            string[] s = GetIPPort(IP);
+            if (s.Length > 1)
+            {
+                mPOS17000 = new PCPos(int.Parse(s[1]));
+            }
+            else
+            {
+                mPOS17000 = new PCPos(17000);
+            }
+            mPOS17000.ListenPos(this);
+
+            if (ConType == 1)
+            {
+                mPOS17000.InitLAN(s[0]);
+            }
+            else if (ConType == 2)
+            {
+                mPOS17000.InitSerial(Com, 115200);
+            }
+
+            mPOS17000.DoASyncPayment(o.ToString(), "", "", DateTime.Now, this);
+        }
+
+        public void OnFinish(string message)
+        {
+            ReturnResult(Streams.DMGPfGe0kX(-1420880532 >> 3 ^ -177603483) + message);
+        }
+
+        public void OnPosInquiryRequest(string data, string ip)
+        {
+            mPOS17000.InitLAN(ip);
+            mPOS17000.DoASyncPayment(data, "", Streams.DMGPfGe0kX(-1842743676 ^ -1842747292), DateTime.Now, this);
+
+            ReturnResult(Streams.DMGPfGe0kX(739417590 ^ 739410714) + ip + Streams.DMGPfGe0kX(-1788719964 ^ -1788718186) + data);
+        }
+
+        public PosInquiryTitleResponseModel OnTitleRequest()
+        {
+            return new PosInquiryTitleResponseModel
+            {
+                Title = Streams.DMGPfGe0kX(1549253821 << 4 ^ -981740394),
+                MinimumCharacter = 3,
+                MaximumCharacter = 6
+            };
+        }
+
+        public void OnTransactionDone(TransactionResult result)
+        {
+            ReturnResult(Streams.DMGPfGe0kX(2045883614 ^ 2045881274) + result?.ToString());
+        }
+
+        private void SendToPC28580(double o)
+        {
+            SocketRequestWorker obj = new SocketRequestWorker();
+            obj.Owner = this;
+            obj.Amount = o;
+
+            Thread mm = new Thread(obj.RunRequest);
+            mm.Start();
+        }
+
+        private void SendToVeriunet(double o)
+        {
+            DebitWorker obj = new DebitWorker();
+            obj.Owner = this;
+            obj.Amount = o;
+
+            Thread mm = new Thread(obj.RunDebit);
+            mm.Start();
+        }
+
+        private string GetReturnCodeText(string o)
+        {
+            int v;
+            if (!Int32.TryParse(o, out v))
+            {
+                return Streams.DMGPfGe0kX((1041707441 + -724232347) ^ 317475040);
+            }
+
+            if (v == 100)
+            {
+                return Streams.DMGPfGe0kX(-723737178 ^ -723731928);
+            }
+
+            int[] i1 = new int[] {
+                101, 102, 103, 104, 105, 106, 107, 108, 109, 110,
+                111, 112, 113, 114, 115, 116, 117, 118, 119, 120,
+                121, 122, 123, 124, 125, 126, 127, 128, 129, 130,
+                131, 132, 133, 134, 161, 162, 163, 164, 165, 166,
+                167, 168, 169, 170, 171, 172, 173, 174, 175, 176,
+                200
+            };
+
+            string[] s1 = new string[]
+            {
+                Streams.DMGPfGe0kX(-14269763 ^ 890486698 ^ -902438223), Streams.DMGPfGe0kX(1898552663 ^ 1898545829),
+                Streams.DMGPfGe0kX(1435222188 - 36894346 ^ 1398336074), Streams.DMGPfGe0kX(-1988972985 + 1726209553 ^ -262755170), Streams.DMGPfGe0kX(-156901057 - 191836020 ^ -348745487),
+                Streams.DMGPfGe0kX(-1031661043 ^ -1031652467), Streams.DMGPfGe0kX(1028094434 ^ 1028085782),
+                Streams.DMGPfGe0kX(-721241115 ^ -721249895), Streams.DMGPfGe0kX(1171748574 ^ 1171740132),
+                Streams.DMGPfGe0kX(-749442539 ^ -749450819), Streams.DMGPfGe0kX(1905222272 + -61754990 ^ 1843476466), Streams.DMGPfGe0kX(-749442539 ^ -749449715),
+                Streams.DMGPfGe0kX(389989174 ^ 389998502), Streams.DMGPfGe0kX(-14269763 ^ 890486698 ^ -902440499), Streams.DMGPfGe0kX(-1391021366 ^ -2083228130 ^ 784523764),
+                Streams.DMGPfGe0kX(895782183 >> 4 ^ 55994856), Streams.DMGPfGe0kX(-486970099 ^ -486979475),
+                Streams.DMGPfGe0kX(2144540004 ^ 2144547058), Streams.DMGPfGe0kX(-400449096 ^ 879658853 ^ -598801625), Streams.DMGPfGe0kX(1571086868 ^ 1571079250),
+                Streams.DMGPfGe0kX(-1438805116 ^ -1438796526), Streams.DMGPfGe0kX(101831615 ^ 101840055), Streams.DMGPfGe0kX(-1032423998 ^ -1032432986),
+                Streams.DMGPfGe0kX(153536792 << 5 ^ 618202310), Streams.DMGPfGe0kX(~-854436206 ^ 854425965), Streams.DMGPfGe0kX(-1444810016 ^ -1444816176),
+                Streams.DMGPfGe0kX(596724997 ^ 596731303), Streams.DMGPfGe0kX(-1421452678 << 1 ^ 1452056034), Streams.DMGPfGe0kX(-1411125140 ^ 578783783 ^ -1986243811), Streams.DMGPfGe0kX(~-854436206 ^ 854425797),
+                Streams.DMGPfGe0kX(-692314142 ^ -692308464), Streams.DMGPfGe0kX(-1031661043 ^ -1031655369), Streams.DMGPfGe0kX(1816752188 ^ -995503030 ^ -1461678344),
+                Streams.DMGPfGe0kX(1317482719 ^ 1317477331), Streams.DMGPfGe0kX(unchecked(1807245593 - -1251379887) ^ -1236352872), Streams.DMGPfGe0kX(2038782495 ^ 2038788513),
+                Streams.DMGPfGe0kX(-458180584 ^ -458189822), Streams.DMGPfGe0kX(173550481 << 5 ^ 1258643008), Streams.DMGPfGe0kX(1496764126 ^ 1496769038),
+                Streams.DMGPfGe0kX(-1548629818 << 2 ^ -1899557344), Streams.DMGPfGe0kX(1898552663 ^ 1898557649), Streams.DMGPfGe0kX(-1623384179 ^ -1623379537),
+                Streams.DMGPfGe0kX(~-2032412128 ^ 2032405433), Streams.DMGPfGe0kX(2017961737 ^ 2017954249), Streams.DMGPfGe0kX(-1988972985 + 1726209553 ^ -262757564),
+                Streams.DMGPfGe0kX(-400449096 ^ 879658853 ^ -598799987), Streams.DMGPfGe0kX(895782183 >> 4 ^ 55994190), Streams.DMGPfGe0kX(1041707441 + -724232347 ^ 317482702),
+                Streams.DMGPfGe0kX(173550481 << 5 ^ 1258635792), Streams.DMGPfGe0kX(389989174 ^ 390001504), Streams.DMGPfGe0kX(-143119105 ^ -143123359),
+            };
+
+            for (int i = 0; i < i1.Length; i++)
+            {
+                if (i1[i] == v)
+                {
+                    return s1[i];
+                }
+            }
+            return Streams.DMGPfGe0kX(-1391021366 ^ -2083228130 ^ 784528492);
+        }
+
+        private void SendToPCPOS(double o)
+        {
+            ConnectionWorker obj = new ConnectionWorker();
+            obj.Amount = o;
+            obj.Owner = this;
+
+            timer.Start();
+
+            if (ConType == 1)
+            {
+                myMADAPos.SetConnectionMode(GatewayClient.ConnectionMode.Tcp);
+                string[] addr = GetIPPort(IP);
+                if (addr.Length > 1)
+                {
+                    myMADAPos.SetIpAddress(addr[0]);
+                    myMADAPos.SetTcpPort(int.Parse(addr[1]));
+                }
+                else
+                {
+                    myMADAPos.SetIpAddress(addr[0]);
+                    myMADAPos.SetTcpPort(1362);
+                }
+            }
+            else if (ConType == 2)
+            {
+                myMADAPos.SetConnectionMode(GatewayClient.ConnectionMode.Com);
+                myMADAPos.SetPortName(Com);
+            }
+
+            myMADAPos.SetHost(obj.Amount.ToString());
+
+            Thread mm = new Thread(obj.RunConnectionCheck);
+            mm.Start();
+        }
+
+        private void w_Created(object sender, FileSystemEventArgs e)
+        {
+            timer.Stop();
+            try
+            {
+                StreamReader rd = new StreamReader(e.FullPath);
+                string res = rd.ReadToEnd();
+                rd.Close();
+
+                if (res.ToLower().Contains(Streams.DMGPfGe0kX(-133781737 ^ -133785651)))
+                {
+                    ReturnResult(Streams.DMGPfGe0kX(963138763 ^ 963136325));
+                }
+                else
+                {
+                    int endstr = res.ToLower().IndexOf(Streams.DMGPfGe0kX(338964827 ^ 338952621));
+                    if (endstr < 0)
+                    {
+                        endstr = res.Length;
+                    }
+
+                    ReturnResult(res.Substring(0, endstr));
+                }
+            }
+            catch (Exception e2)
+            {
+                string res = e2.Message;
+                ReturnResult(res);
+            }
+            finally
+            {
+                try
+                {
+                    File.Delete(e.FullPath);
+                } catch { }
+            }
+        }
+
+        private void SendToMada(double o)
+        {
+            RequestFileWorker obj = new RequestFileWorker();
+            obj.Owner = this;
+            obj.Amount = o;
+
+            timer.Start();
+            Thread mm = new Thread(obj.WriteRequestFile);
+            mm.Start();
+        }
+
+        void MassageToPos(string o)
+        {
+            int code;
+            int.TryParse(myMADAPos.GetResponse().GetTrxnResp(), out code);
+
+            ReturnResult(myMADAPos.GetResponse().ResponseText(code));
+        }
+
+        private void SendToSadad(double o)
+        {
+            SadadSaleWorker obj = new SadadSaleWorker();
+            obj.Owner = this;
+            obj.Amount = o;
+
+            Thread mm = new Thread(obj.RunSadadSale);
+            mm.Start();
+        }
+
+        private void SendToPcPOS(double price)
+        {
+            PcPosLibSaleWorker obj = new PcPosLibSaleWorker();
+            obj.Owner = this;
+            obj.Amount = price;
+
+            Thread mm = new Thread(obj.RunPcPosLibSale);
+            mm.Start();
+        }
+
+        void SendToWP1120(double o)
+        {
+            InquiryWorker obj = new InquiryWorker();
+            obj.Amount = o;
+            obj.inquiryClient = new PosTerminalConnection();
+
+            if (ConType == 1)
+            {
+                obj.inquiryClient.LEsry6FrmO(PosTerminalConnection.ConnectionKind.Tcp);
+                string[] addr = GetIPPort(IP);
+                if (addr.Length > 1)
+                {
+                    obj.inquiryClient.IpAddress = addr[0];
+                    obj.inquiryClient.TcpPort = int.Parse(addr[1]);
+                }
+                else
+                {
+                    obj.inquiryClient.IpAddress = addr[0];
+                    obj.inquiryClient.TcpPort = 1362;
+                }
+            }
+            else if (ConType == 2)
+            {
+                obj.inquiryClient.LEsry6FrmO(PosTerminalConnection.ConnectionKind.Com);
+                obj.inquiryClient.PortName = Com;
+            }
+
+            obj.inquiryClient.Iguke7MZQ(obj.Amount.ToString());
+            obj.inquiryClient.AddResponseHandler(new PosTerminalConnection.ResponseHandler(OnTerminalResponse));
+
+            Thread mm = new Thread(obj.RunInquiry);
+            mm.Start();
+        }
+
+        private void OnTerminalResponse(string o)
+        {
+            ReturnResult(o);
+        }
+
+        void SendToVPCPOS(double o)
+        {
+            VpcPosSaleWorker obj = new VpcPosSaleWorker();
+            obj.Owner = this;
+            obj.Amount = o;
+
+            Thread mm = new Thread(obj.RunVpcPosSale);
+            mm.Start();
+        }
+
+        private sealed class PurchaseWorker
+        {
+            public double Amount;
+            public Pos Owner;
+
+            internal void RunPurchase()
+            {
+                if (Amount < 0)
+                {
+                    Owner.newPerson.ConnectionTest();
+                    return;
+                }
+
+                Owner.newPerson.PcStarterPurchase(Amount.ToString(Streams.DMGPfGe0kX(-1623384179 ^ -1623384539)), "", "", "", "", "", "", -1, null, -1L);
+            }
+        }
+
+        private sealed class SocketRequestWorker
+        {
+            public Pos Owner;
+            public double Amount;
+
+            internal void RunRequest()
+            {
+                TcpClient client = null;
+                try
+                {
+                    System.Net.ServicePointManager.Expect100Continue = false;
+                    byte[] buffer = new byte[10025];
+                    string[] addr = Owner.GetIPPort(Owner.IP);
+                    if (addr.Length > 1)
+                    {
+                        client = new TcpClient(addr[0], int.Parse(addr[1]));
+                    }
+                    else
+                    {
+                        client = new TcpClient(addr[0], 1024);
+                    }
+
+                    if (!client.Connected)
+                    {
+                        MessageBox.Show(Streams.DMGPfGe0kX(-1812403129 ^ -1812406641));
+                        return;
+                    }
+
+                    NetworkStream stream = client.GetStream();
+                    string request = Streams.DMGPfGe0kX(389248081 ^ 389236397);
+                    request = string.Concat(request, Streams.DMGPfGe0kX((-439142133 + 1152041428) ^ 712886779), Amount.ToString());
+                    request += Streams.DMGPfGe0kX((1188345144 + -128940582) ^ 1059391570);
+                    byte[] data = Encoding.ASCII.GetBytes(request);
+                    stream.Write(data, 0, data.Length);
+                    stream.ReadTimeout = 180000;
+                    stream.Read(buffer, 0, buffer.Length);
+
+                    Dictionary<string, string> values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(buffer));
+                    string code = "";
+                    foreach (KeyValuePair<string, string> pair in values)
+                    {
+                        if (pair.Key == Streams.DMGPfGe0kX(-1942822536 << 2 ^ 818656936))
+                        {
+                            code = pair.Value;
+                        }
+                    }
+
+                    Owner.ReturnResult(Owner.GetReturnCodeText(code));
+                    client.Close();
+                }
+                catch
+                {
+                    try
+                    {
+                        Owner.ReturnResult(Streams.DMGPfGe0kX(-133781737 ^ -133786505));
+                        try
+                        {
+                            client?.Close();
+                        }
+                        catch { }
+                    }
+                    catch { }
+                }
+            }
+        }
+
+        private sealed class DebitWorker
+        {
+            public Pos Owner;
+            public double Amount;
+
+            internal void RunDebit()
+            {
+                POS_PC_v3.Transaction.Connection connection = new POS_PC_v3.Transaction.Connection();
+                connection.POSPC_TCPCOMMU_SocketRecTimeout = 60000;
+                if (Owner.ConType == 1)
+                {
+                    connection.CommunicationType = Streams.DMGPfGe0kX(895782183 >> 4 ^ 55999738);
+                    string[] addr = Owner.GetIPPort(Owner.IP);
+                    connection.POS_IP = addr[0];
+                    connection.POS_PORTtcp = addr.Length > 1 ? int.Parse(addr[1]) : 1024;
+                }
+                else
+                {
+                    connection.CommunicationType = Streams.DMGPfGe0kX(~1239020097 ^ -1239008890);
+                    connection.PC_PORT_Name = Owner.Com;
+                    connection.PC_PORT_BaudRate = 9600;
+                }
+
+                try
+                {
+                    POS_PC_v3.Result result = new POS_PC_v3.Transaction(connection).Debits_Goods_And_Service(Streams.DMGPfGe0kX(-663740763 ^ -663740659), "", Streams.DMGPfGe0kX(-118778286 ^ -118778704), Amount.ToString(), "", "", "");
+                    Owner.ReturnResult(Owner.GetReturnCodeText(result.ReturnCode.ToString()));
+                }
+                catch (Exception ex)
+                {
+                    Owner.ReturnResult(ex.Message);
+                }
+            }
+        }
+
+        private sealed class RequestFileWorker
+        {
+            public Pos Owner;
+            public double Amount;
+
+            internal void WriteRequestFile()
+            {
+                string fileName = string.Concat(Streams.DMGPfGe0kX(unchecked(-1420285748 - 2058931665) ^ 815754931), DateTime.Now.ToString(Streams.DMGPfGe0kX(-1942822536 << 2 ^ 818655668)), Streams.DMGPfGe0kX(229109818 ^ 229098572));
+
+                Owner.resultWatcher = new FileSystemWatcher
+                {
+                    Path = Owner.outputDir,
+                    Filter = Path.GetFileName(fileName),
+                    EnableRaisingEvents = true
+                };
+                Owner.resultWatcher.Changed += Owner.w_Created;
+
+                string request = string.Concat(Streams.DMGPfGe0kX(1898552663 ^ 1898555861), Amount.ToString());
+                if (Owner.ConType == 1)
+                {
+                    request += Streams.DMGPfGe0kX(-1711195093 ^ -1711208257);
+                    string[] addr = Owner.GetIPPort(Owner.IP);
+                    if (addr.Length > 1)
+                    {
+                        request = string.Concat(request, Streams.DMGPfGe0kX(-1032423998 ^ -1032437394), addr[0]);
+                        request = string.Concat(request, Streams.DMGPfGe0kX(-723737178 ^ -723742436), addr[1]);
+                    }
+                    else
+                    {
+                        request = string.Concat(request, Streams.DMGPfGe0kX(-1548629818 << 2 ^ -1899554892), Owner.IP);
+                        request += Streams.DMGPfGe0kX(-1411125140 ^ 578783783 ^ -1986244985);
+                    }
+                }
+                else
+                {
+                    request += Streams.DMGPfGe0kX(-89216542 ^ -188390015 ^ 241956997);
+                    request = string.Concat(request, Streams.DMGPfGe0kX(2016605655 ^ 2016592083), Owner.Com);
+                }
+
+                StreamWriter writer = new StreamWriter(string.Concat(Owner.baseDir, Streams.DMGPfGe0kX(-1411125140 ^ 578783783 ^ -1986244777), fileName));
+                writer.Write(request);
+                writer.Close();
+            }
+        }
+
+        private sealed class ConnectionWorker
+        {
+            public double Amount;
+            public Pos Owner;
+
+            internal void RunConnectionCheck()
+            {
+                if (Amount < 0)
+                {
+                    if (Owner.myMADAPos.TestConnection())
+                    {
+                        Owner.ReturnResult(Streams.DMGPfGe0kX(1496764126 ^ 1496775676));
+                        return;
+                    }
+
+                    Owner.ReturnResult(Streams.DMGPfGe0kX((-1988972985 + 1726209553) ^ -262751900));
+                    return;
+                }
+
+                Owner.myMADAPos.Send();
+            }
+        }
+
+        private sealed class SadadSaleWorker
+        {
+            public Pos Owner;
+            public double Amount;
+
+            internal void RunSadadSale()
+            {
+                PcPosBusiness business;
+                if (Owner.ConType == 1)
+                {
+                    string[] addr = Owner.GetIPPort(Owner.IP);
+                    business = new PcPosBusiness
+                    {
+                        Amount = Amount.ToString(),
+                        ConnectionType = PcPosConnectionType.Lan,
+                        Ip = addr[0],
+                        Port = addr.Length > 1 ? int.Parse(addr[1]) : 8888
+                    };
+                }
+                else
+                {
+                    business = new PcPosBusiness
+                    {
+                        Amount = Amount.ToString(),
+                        ConnectionType = PcPosConnectionType.Serial,
+                        ComPortName = Owner.Com
+                    };
+                }
+
+                try
+                {
+                    Sadad.PcPos.Core.PosResult result = business.SyncSaleTransaction();
+                    Owner.ReturnResult(result.PcPosStatus);
+                }
+                catch (Exception ex)
+                {
+                    Owner.ReturnResult(ex.Message);
+                }
+            }
+        }
+
+        private sealed class PcPosLibSaleWorker
+        {
+            public Pos Owner;
+            public double Amount;
+
+            internal void RunPcPosLibSale()
+            {
+                PcPosClassLibrary.PCPOS pcPos;
+                if (Owner.ConType == 1)
+                {
+                    string[] addr = Owner.GetIPPort(Owner.IP);
+                    pcPos = new PcPosClassLibrary.PCPOS(addr.Length > 1 ? int.Parse(addr[1]) : 7000, addr[0]);
+                }
+                else
+                {
+                    pcPos = new PcPosClassLibrary.PCPOS(Owner.Com);
+                }
+
+                try
+                {
+                    PcPosClassLibrary.RecievedData data = pcPos.SyncSale((long)Amount);
+                    if (data == null)
+                    {
+                        Owner.ReturnResult(Streams.DMGPfGe0kX(1554312181 ^ 1554308769));
+                    }
+                    else if (data.HasError)
+                    {
+                        Owner.ReturnResult(data.ErrorMessage);
+                    }
+                    else
+                    {
+                        Owner.ReturnResult(Streams.DMGPfGe0kX(unchecked(-544310934 + -1609044239) ^ 2141609409));
+                    }
+
+                    pcPos.Close();
+                }
+                catch (Exception ex)
+                {
+                    Owner.ReturnResult(ex.Message);
+                }
+            }
+        }
+
+        private sealed class InquiryWorker
+        {
+            public double Amount;
+            public PosTerminalConnection inquiryClient;
+
+            internal void RunInquiry()
+            {
+                if (Amount < 0)
+                {
+                    inquiryClient.Iguke7MZQ(Streams.DMGPfGe0kX(-1623384179 ^ -1623381409));
+                    inquiryClient.Send();
+                    return;
+                }
+
+                inquiryClient.Send();
+            }
+        }
+
+        private sealed class VpcPosSaleWorker
+        {
+            public Pos Owner;
+            public double Amount;
+
+            internal void RunVpcPosSale()
+            {
+                if (Owner.ConType == 1)
+                {
+                    string[] addr = Owner.GetIPPort(Owner.IP);
+                    clsCommunication communication = new clsCommunication
+                    {
+                        ConnType = 1,
+                        TimeOut = 60,
+                        IPAddress = addr[0]
+                    };
+                    communication.IPPort = addr.Length > 1 ? int.Parse(addr[1]) : 8020;
+                }
+                else
+                {
+                    clsCommunication communication = new clsCommunication();
+                    communication.ConnType = 0;
+                    communication.TimeOut = 60;
+                    communication.BaundRate = 115200;
+                    communication.PortNumber = int.Parse(Owner.Com);
+                }
+
+                try
+                {
+                    clsMessage message = new clsMessage
+                    {
+                        CancelTimeout = 60,
+                        crequest = new clsrequests
+                        {
+                            msgTyp = clsMessage.MsgType.Sale,
+                            bankId = 1,
+                            POSSerialEnable = false,
+                            POSSerialData = "",
+                            terminalID = Owner.Terminal,
+                            amount = Amount.ToString(),
+                            printStr = ""
+                        }
+                    };
+
+                    int code = message.SendMessage(1);
+                    if (code == 0)
+                    {
+                        return;
+                    }
+
+                    string text = "";
+                    switch (code)
+                    {
+                        case 1:
+                            text = Streams.DMGPfGe0kX(153536792 << 5 ^ 618206944);
+                            break;
+                        case 2:
+                            text = Streams.DMGPfGe0kX(-1466556659 ^ -1466553609);
+                            break;
+                        case 3:
+                            text = Streams.DMGPfGe0kX(-1438805116 ^ -1438800496);
+                            break;
+                        case 4:
+                            text = Streams.DMGPfGe0kX(-160436444 ^ -160442104);
+                            break;
+                        case 5:
+                            text = Streams.DMGPfGe0kX(unchecked(-1420285748 - 2058931665) ^ 815754429);
+                            break;
+                        case 6:
+                            text = Streams.DMGPfGe0kX(-1421452678 << 1 ^ 1452049042);
+                            break;
+                        case 7:
+                            text = Streams.DMGPfGe0kX(unchecked(1807245593 - -1251379887) ^ -1236345526);
+                            break;
+                        case 8:
+                            text = Streams.DMGPfGe0kX(-1329276134 << 3 ^ -2044268938);
+                            break;
+                        case 9:
+                            text = Streams.DMGPfGe0kX(~2090895140 ^ -2090906085);
+                            break;
+                        case 10:
+                            text = Streams.DMGPfGe0kX(-424657008 ^ -424670900);
+                            break;
+                        case 11:
+                            text = Streams.DMGPfGe0kX((-1180511358 + 695021941) ^ -485477885);
+                            break;
+                        case 12:
+                            text = Streams.DMGPfGe0kX(1158999970 ^ 1158994104);
+                            break;
+                        case 13:
+                            text = Streams.DMGPfGe0kX(-692314142 ^ -692311844);
+                            break;
+                        case 50:
+                            text = Streams.DMGPfGe0kX(-1788719964 ^ -1788707846);
+                            break;
+                        case 51:
+                            text = Streams.DMGPfGe0kX(-486970099 ^ -486974817);
+                            break;
+                        case 55:
+                            text = Streams.DMGPfGe0kX(-486970099 ^ -486974781);
+                            break;
+                        case 57:
+                            text = Streams.DMGPfGe0kX(-118778286 ^ -118775368);
+                            break;
+                        case 98:
+                            text = Streams.DMGPfGe0kX(-2056897651 ^ -2056911943);
+                            break;
+                        case 99:
+                            text = Streams.DMGPfGe0kX(-400449096 ^ 879658853 ^ -598796699);
+                            break;
+                        default:
+                            text = string.Concat(Streams.DMGPfGe0kX(-1391021366 ^ -2083228130 ^ 784530562), code.ToString());
+                            break;
+                    }
+
+                    if (message.IsRecievingData != 1)
+                    {
+                        message.IsRecievingData = 1;
+                    }
+
+                    Owner.ReturnResult(text);
+                }
+                catch (Exception ex)
+                {
+                    Owner.ReturnResult(ex.Message);
+                }
+            }
+        }
+    }
+}
