@@ -348,6 +348,7 @@ namespace ValdaLor.Classes
                 CreateNoWindow = true
             };
 
+            timer.Start();
             try
             {
                 Proc.Start();
@@ -357,8 +358,6 @@ namespace ValdaLor.Classes
                 ReturnResult(e.Message);
                 return;
             }
-
-            timer.Start();
         }
 
         private void W_Changed(object sender, FileSystemEventArgs e)
@@ -554,7 +553,7 @@ namespace ValdaLor.Classes
 
             if (ConType == 1)
             {
-                myMADAPos.SetConnectionMode(GatewayClient.ConnectionMode.Tcp);
+                myMADAPos.SetConnectionMode(GatewayClient.ConnectionMode.Ethernet);
                 string[] addr = GetIPPort(IP);
                 if (addr.Length > 1)
                 {
@@ -569,7 +568,7 @@ namespace ValdaLor.Classes
             }
             else if (ConType == 2)
             {
-                myMADAPos.SetConnectionMode(GatewayClient.ConnectionMode.Com);
+                myMADAPos.SetConnectionMode(GatewayClient.ConnectionMode.COMPort);
                 myMADAPos.SetPortName(Com);
             }
 
@@ -664,7 +663,7 @@ namespace ValdaLor.Classes
 
             if (ConType == 1)
             {
-                obj.inquiryClient.LEsry6FrmO(PosTerminalConnection.ConnectionKind.Tcp);
+                obj.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Tcpip;
                 string[] addr = GetIPPort(IP);
                 if (addr.Length > 1)
                 {
@@ -679,11 +678,11 @@ namespace ValdaLor.Classes
             }
             else if (ConType == 2)
             {
-                obj.inquiryClient.LEsry6FrmO(PosTerminalConnection.ConnectionKind.Com);
+                obj.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Com;
                 obj.inquiryClient.PortName = Com;
             }
 
-            obj.inquiryClient.Iguke7MZQ(obj.Amount.ToString());
+            obj.inquiryClient.Amount = obj.Amount.ToString();
             obj.inquiryClient.AddResponseHandler(new PosTerminalConnection.ResponseHandler(OnTerminalResponse));
 
             Thread mm = new Thread(obj.RunInquiry);
@@ -841,7 +840,7 @@ namespace ValdaLor.Classes
                 Owner.resultWatcher.Changed += Owner.w_Created;
 
                 string request = string.Concat(Streams.DMGPfGe0kX(1898552663 ^ 1898555861), Amount.ToString());
-                if (Owner.ConType == 1)
+                if (Owner.ConType == 3)
                 {
                     request += Streams.DMGPfGe0kX(-1711195093 ^ -1711208257);
                     string[] addr = Owner.GetIPPort(Owner.IP);
@@ -984,7 +983,7 @@ namespace ValdaLor.Classes
             {
                 if (Amount < 0)
                 {
-                    inquiryClient.Iguke7MZQ(Streams.DMGPfGe0kX(-1623384179 ^ -1623381409));
+                    inquiryClient.Amount = Streams.DMGPfGe0kX(-1623384179 ^ -1623381409);
                     inquiryClient.Send();
                     return;
                 }
@@ -1040,6 +1039,7 @@ namespace ValdaLor.Classes
                     int code = message.SendMessage(1);
                     if (code == 0)
                     {
+                        Owner.ReturnResult(Streams.DMGPfGe0kX(-723737178 ^ -723731928));
                         return;
                     }
 

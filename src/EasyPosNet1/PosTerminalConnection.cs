@@ -14,17 +14,17 @@ namespace PosTerminalClient
         private Socket _socket;
         private string _received;
         private ResponseHandler _responseHandler;
-        public string MerchantId { get; set; }
+        public string MerchantId { get; set; } = "";
         public string PortName { get; set; }
         public string IpAddress { get; set; }
         public int TcpPort { get; set; }
         public string Amount { get; set; }
-        public string InvoiceNumber { get; set; }
-        public string TerminalNumber { get; set; }
+        public string InvoiceNumber { get; set; } = "";
+        public string TerminalNumber { get; set; } = "";
         public int Sequence { get; set; }
-        public string Description { get; set; }
-        public string Reference { get; set; }
-        public string Payload { get; set; }
+        public string Description { get; set; } = "";
+        public string Reference { get; set; } = "";
+        public string Payload { get; set; } = "";
         public int TransactionType { get; set; } = 1;
         private Timer _timer = new Timer { Interval = 1000 };
         public int Channel { get; set; } = 1;
@@ -41,7 +41,7 @@ namespace PosTerminalClient
         public PosTerminalConnection() => _timer.Tick += OnTimerTick;
         public void Send()
         {
-            if (Transport == ConnectionKind.Com)
+            if (Transport == ConnectionKind.Tcpip)
             {
                 SendOverTcp();
             }
