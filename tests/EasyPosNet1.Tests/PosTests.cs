@@ -1,0 +1,82 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using PosInterface;
+using ValdaLor.Classes;
+using Xunit;
+
+namespace EasyPosNet1.Tests
+{
+    // Pos in this process: J2, J4 and the return-code rule of device 3.
+    [Collection("terminal")]
+    public class PosTests
+    {
+        private readonly TerminalFixture terminal;
+        private readonly BlockingCollection<string> results = new BlockingCollection<string>();
+
+        public PosTests(TerminalFixture terminal)
+        {
+            this.terminal = terminal;
+        }
+
+        private Pos NewPos(int method, int device, int conType, string ip, string com)
+        {
+            Pos pos = new Pos { MethodID = method, PSPID = 1, DeviceID = device, ConType = conType, IP = ip, Com = com };
+            pos.ResultReceived += results.Add;
+            return pos;
+        }
+
+        private string NextResult()
+        {
+            string result;
+            Assert.True(results.TryTake(out result, 30000), "no result");
+            return result;
+        }
+
+        [Theory]
+        [InlineData(1, 1, null, null, "آی‌پی پوز مشخص نیست")]
+        [InlineData(1, 2, null, null, "پورت پوز مشخص نیست")]
+        [InlineData(1, 5, "127.0.0.1", "COM1", "نوع اتصال معتبر نیست")]
+        [InlineData(9, 1, "127.0.0.1", null, "روش ارسال معتبر نیست")]
+        public void ConnectionIsCheckedBeforeSending(int method, int conType, string ip, string com, string message)
+        {
+            NewPos(method, 5, conType, ip, com).PosSend(5000);
+            Assert.Equal(message, NextResult());
+        }
+
+        [Fact]
+        public void Device2LibraryCallsIntoPos()
+        {
+            Pos pos = NewPos(1, 2, 1, "127.0.0.1:" + Programs.ClosedPort(), null);
+            PosInquiryTitleResponseModel title = pos.OnTitleRequest();
+            Assert.Equal(new object[] { "شماره فاکتور", 3, 6 }, new object[] { title.Title, title.MinimumCharacter, title.MaximumCharacter });
+
+            pos.PosSend(5000);
+            Assert.StartsWith("پایان: ", NextResult());
+
+            pos.OnPosInquiryRequest("5000", terminal.Address);
+            Assert.Equal("درخواست استعلام از پایانه " + terminal.Address + " مبلغ: 5000", NextResult());
+            Assert.Equal("تراکنش موفق", NextResult());
+        }
+
+        [Theory]
+        [InlineData("abc", "کد بازگشتی عدد نیست")]
+        [InlineData("116", "شناسه پرداخت نامعتبر است")]
+        [InlineData("150", "خطای ناشناخته")]
+        public void PC28580ReturnCodeIsReadFromTheList(string returnCode, string text)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            NewPos(1, 3, 3, "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, null).PosSend(5000);
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                client.GetStream().Read(new byte[1024], 0, 1024);
+                byte[] reply = Encoding.ASCII.GetBytes("{\"ReturnCode\":\"" + returnCode + "\"}");
+                client.GetStream().Write(reply, 0, reply.Length);
+                Assert.Equal(text, NextResult());
+            }
+            listener.Stop();
+        }
+    }
+}
