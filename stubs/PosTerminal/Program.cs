@@ -138,6 +138,11 @@ namespace PosTerminal
                     Console.WriteLine("Mada request: " + request.Replace("\r\n", " "));
                     string code = Decide(request.Substring(7, request.IndexOf("\r\n") - 7));
                     string result = code == Approved ? "Approved" : code == InsufficientFunds ? "موجودی کافی نیست" : "مبلغ نامعتبر است";
+                    if (!request.Contains("\r\nType=LAN\r\n"))
+                    {
+                        // The terminal is reached over LAN only: a serial request finds no device.
+                        result = "پورت سریال پوز باز نشد";
+                    }
                     File.WriteAllText(Path.Combine(resultFolder, Path.GetFileName(file)), result + "\r\n");
                 }
                 Thread.Sleep(200);
