@@ -8,7 +8,6 @@ namespace PcPosClassLibrary
 {
     public class RecievedData
     {
-        public string ResponseCode { get; set; }
         public bool HasError { get; set; }
         public string ErrorMessage { get; set; }
     }
@@ -46,7 +45,7 @@ namespace PcPosClassLibrary
                 return null;
             }
             bool hasError = code != TerminalLink.Approved;
-            return new RecievedData { ResponseCode = code, HasError = hasError, ErrorMessage = hasError ? TerminalLink.Describe(code) : "" };
+            return new RecievedData { HasError = hasError, ErrorMessage = hasError ? TerminalLink.Describe(code) : "" };
         }
 
         // Each sale closes its own connection: nothing stays open.

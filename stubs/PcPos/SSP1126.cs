@@ -2,7 +2,6 @@
 // talking to the terminal through TerminalLink.
 using System;
 using System.IO.Ports;
-using System.Net.Sockets;
 using PcPosStubs;
 using SSP1126.PcPos.Infrastructure;
 
@@ -20,7 +19,6 @@ namespace SSP1126.PcPos.Infrastructure
 
     public class PosResult
     {
-        public string ResponseCode { get; set; }
         public string ResponseDescription { get; set; }
     }
 }
@@ -62,14 +60,12 @@ namespace SSP1126.PcPos.BaseClasses
             PosResult result = new PosResult();
             try
             {
-                result.ResponseCode = lanAddress != null
+                result.ResponseDescription = TerminalLink.Describe(lanAddress != null
                     ? TerminalLink.SaleOverTcp(lanAddress, DefaultPort, amount, timeoutSeconds * 1000)
-                    : TerminalLink.SaleOverSerial(comPort, 115200, amount, timeoutSeconds * 1000);
-                result.ResponseDescription = TerminalLink.Describe(result.ResponseCode);
+                    : TerminalLink.SaleOverSerial(comPort, 115200, amount, timeoutSeconds * 1000));
             }
             catch (Exception ex)
             {
-                result.ResponseCode = "-1";
                 result.ResponseDescription = "ارتباط با پوز برقرار نشد: " + ex.Message;
             }
             PosResultReceived?.Invoke(result);
@@ -89,8 +85,7 @@ namespace SSP1126.PcPos.BaseClasses
                 }
                 else
                 {
-                    string[] parts = lanAddress.Split(':');
-                    new TcpClient(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : DefaultPort).Close();
+                    TerminalLink.Connect(lanAddress, DefaultPort).Close();
                 }
                 connected = true;
             }
@@ -100,7 +95,6 @@ namespace SSP1126.PcPos.BaseClasses
             }
             PosResultReceived?.Invoke(new PosResult
             {
-                ResponseCode = connected ? TerminalLink.Approved : "-1",
                 ResponseDescription = connected ? "اتصال به پوز برقرار است" : "اتصال به پوز برقرار نیست"
             });
         }

@@ -12,7 +12,6 @@ namespace Sadad.PcPos.Core
 
     public class PosResult
     {
-        public string ResponseCode { get; set; }
         public string PcPosStatus { get; set; }
     }
 
@@ -30,7 +29,7 @@ namespace Sadad.PcPos.Core
             string code = ConnectionType == PcPosConnectionType.Lan
                 ? TerminalLink.SaleOverTcp(Ip + ":" + Port, 0, Amount, 60000)
                 : TerminalLink.SaleOverSerial(ComPortName, 115200, Amount, 60000);
-            return new PosResult { ResponseCode = code, PcPosStatus = TerminalLink.Describe(code) };
+            return new PosResult { PcPosStatus = TerminalLink.Describe(code) };
         }
     }
 }

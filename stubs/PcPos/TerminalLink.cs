@@ -13,10 +13,15 @@ namespace PcPosStubs
     {
         public const string Approved = "00";
 
-        public static string SaleOverTcp(string address, int defaultPort, string amount, int timeoutMs)
+        public static TcpClient Connect(string address, int defaultPort)
         {
             string[] parts = address.Split(':');
-            using (TcpClient client = new TcpClient(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : defaultPort))
+            return new TcpClient(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : defaultPort);
+        }
+
+        public static string SaleOverTcp(string address, int defaultPort, string amount, int timeoutMs)
+        {
+            using (TcpClient client = Connect(address, defaultPort))
             {
                 client.ReceiveTimeout = timeoutMs;
                 NetworkStream stream = client.GetStream();
