@@ -630,7 +630,12 @@ namespace ValdaLor.Classes
         void MassageToPos(string o)
         {
             int code;
-            int.TryParse(myMADAPos.GetResponse().GetTrxnResp(), out code);
+            if (!int.TryParse(myMADAPos.GetResponse().GetTrxnResp(), out code))
+            {
+                // No response code: the reply, or why none came, is the result.
+                ReturnResult(o);
+                return;
+            }
 
             ReturnResult(myMADAPos.GetResponse().ResponseText(code));
         }

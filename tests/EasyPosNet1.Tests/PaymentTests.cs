@@ -37,7 +37,14 @@ namespace EasyPosNet1.Tests
             Assert.Equal("اتصال به پوز برقرار نیست", Programs.Pay(1, 1, "127.0.0.1:" + Programs.ClosedPort(), "\"\"", "-1"));
         }
 
+        [Fact]
+        public void Device4ReportsATerminalItCannotReach()
+        {
+            Assert.Equal("connection refused", Programs.Pay(4, 1, "127.0.0.1:" + Programs.ClosedPort(), "\"\"", "5000"));
+        }
+
         [Theory]
+        [InlineData(4, "COM9", "no such file or directory")]
         [InlineData(7, "COM9", "تراکنش ارتباط با دستگاه ناموفق بود")]
         [InlineData(8, "9", "خطای ارتباط")]
         public void ComPortThatIsNotThereReportsTheDevicesFailure(int device, string com, string failure)

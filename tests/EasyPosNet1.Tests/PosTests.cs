@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using PosInterface;
 using ValdaLor.Classes;
 using Xunit;
@@ -60,23 +61,42 @@ namespace EasyPosNet1.Tests
             Assert.Equal("تراکنش موفق", NextResult());
         }
 
+        // A terminal on a free port that reads one request and answers with the given parts, one write each.
+        private string AnswerOnce(int device, int conType, params string[] reply)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            NewPos(1, device, conType, "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, null).PosSend(5000);
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                client.GetStream().Read(new byte[1024], 0, 1024);
+                foreach (string part in reply)
+                {
+                    Thread.Sleep(300);
+                    byte[] bytes = Encoding.ASCII.GetBytes(part);
+                    client.GetStream().Write(bytes, 0, bytes.Length);
+                }
+                string result = NextResult();
+                listener.Stop();
+                return result;
+            }
+        }
+
         [Theory]
         [InlineData("abc", "کد بازگشتی عدد نیست")]
         [InlineData("116", "شناسه پرداخت نامعتبر است")]
         [InlineData("150", "خطای ناشناخته")]
         public void PC28580ReturnCodeIsReadFromTheList(string returnCode, string text)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            NewPos(1, 3, 3, "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, null).PosSend(5000);
-            using (TcpClient client = listener.AcceptTcpClient())
-            {
-                client.GetStream().Read(new byte[1024], 0, 1024);
-                byte[] reply = Encoding.ASCII.GetBytes("{\"ReturnCode\":\"" + returnCode + "\"}");
-                client.GetStream().Write(reply, 0, reply.Length);
-                Assert.Equal(text, NextResult());
-            }
-            listener.Stop();
+            Assert.Equal(text, AnswerOnce(3, 3, "{\"ReturnCode\":\"" + returnCode + "\"}"));
+        }
+
+        [Theory]
+        [InlineData(4, "0012EF007", "3900251", "موجودی کافی نیست")]
+        [InlineData(4, "0005E", "F000", "0005ef000")]
+        public void ReplyInSeveralPartsIsReadWhole(int device, string first, string rest, string text)
+        {
+            Assert.Equal(text, AnswerOnce(device, 1, first, rest));
         }
     }
 }

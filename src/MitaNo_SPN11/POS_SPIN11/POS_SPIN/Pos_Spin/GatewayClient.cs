@@ -191,6 +191,8 @@ namespace Payment.Gateway
             {
                 Console.WriteLine("Exception: " + exception.Message);
                 serialPort?.Close();
+                GetResponse().RawResponse = exception.Message;
+                RaiseResponseReceived(GetResponse().RawResponse);
             }
         }
 
@@ -238,6 +240,8 @@ namespace Payment.Gateway
             {
                 Console.WriteLine("Exception: " + exception.Message);
                 tcpClient?.Close();
+                GetResponse().RawResponse = exception.Message;
+                RaiseResponseReceived(GetResponse().RawResponse);
             }
         }
 
@@ -245,7 +249,15 @@ namespace Payment.Gateway
         {
             byte[] buffer = new byte[500];
             int count = stream.Read(buffer, 0, 500);
-            GetResponse().RawResponse = Encoding.ASCII.GetString(buffer, 0, count);
+            string s = Encoding.ASCII.GetString(buffer, 0, count);
+            int num;
+            // As on the serial port, the reply starts with the 4-digit length of what follows: read all of it.
+            while (count > 0 && (s.Length < 4 || (int.TryParse(s.Substring(0, 4), out num) && s.Length < num + 4)))
+            {
+                count = stream.Read(buffer, 0, 500);
+                s += Encoding.ASCII.GetString(buffer, 0, count);
+            }
+            GetResponse().RawResponse = s;
             RaiseResponseReceived(GetResponse().RawResponse);
             tcpClient.Close();
         }
