@@ -206,7 +206,8 @@ namespace ValdaLor.Classes
                 return;
             }
 
-            if (price <= -1 && DeviceID != 1)
+            // Device 1, and device 4 over LAN or COM, test the connection themselves; the others try a sale.
+            if (price <= -1 && DeviceID != 1 && (DeviceID != 4 || ConType > 2))
             {
                 price = 10000;
             }
@@ -366,23 +367,32 @@ namespace ValdaLor.Classes
             try
             {
                 StreamReader rd = new StreamReader(OutputFile);
-                res = rd.ReadToEnd().Replace(Streams.DMGPfGe0kX(-1329276134 << 3 ^ -2044274120), "");
+                res = rd.ReadToEnd();
                 rd.Close();
             }
             catch (Exception e2)
             {
                 res = e2.Message;
             }
-            finally
-            {
-                timer.Stop();
-                ReturnResult(res);
 
-                try
+            // The helper ends its result with a line end: a text without one (the file still being written,
+            // or not to be read now) waits for the next change, and the first whole result is the only one.
+            lock (w)
+            {
+                if (!res.EndsWith("\n") || !w.EnableRaisingEvents)
                 {
-                    File.Delete(OutputFile);
-                } catch { }
+                    return;
+                }
+                w.EnableRaisingEvents = false;
             }
+
+            timer.Stop();
+            ReturnResult(res.Replace(Streams.DMGPfGe0kX(-1329276134 << 3 ^ -2044274120), ""));
+
+            try
+            {
+                File.Delete(OutputFile);
+            } catch { }
         }
 
         private string[] GetIPPort(string o)
@@ -1021,7 +1031,7 @@ namespace ValdaLor.Classes
                     communication.ConnType = 0;
                     communication.TimeOut = 60;
                     communication.BaundRate = 115200;
-                    communication.PortNumber = int.Parse(Owner.Com);
+                    communication.PortNumber = int.Parse(new string(Owner.Com.Where(char.IsDigit).ToArray()));
                 }
 
                 try

@@ -1,3 +1,4 @@
+using System.IO;
 using ValdaLor.Classes;
 using Xunit;
 
@@ -17,6 +18,8 @@ namespace EasyPosNet1.Tests
         [Fact]
         public void HelperProcessPaysThroughItsOutputFile()
         {
+            // An output file left from an earlier payment: the helper overwrites it in more than one change.
+            File.WriteAllText(Path.Combine(Programs.Folder, "pcp0.txt"), "old\n");
             Assert.Equal(new[] { "برنامه کمکی PcPos", "پوز سداد", "تراکنش موفق" },
                 Programs.Run("PosHostExample.exe", "2 1 5 T1 1 " + terminal.Address + " \"\" 5000").Trim().Split('\n'));
             Assert.Equal(new[] { "برنامه کمکی وریونت", "پوز سداد", "موجودی کافی نیست" },

@@ -30,11 +30,13 @@ namespace EasyPosNet1.Tests
             Assert.Equal(declined, Programs.Pay(device, conType, terminal.Address, "\"\"", "200000"));
         }
 
-        [Fact]
-        public void Device1AmountMinusOneIsItsConnectionTest()
+        [Theory]
+        [InlineData(1, "اتصال به پوز برقرار است", "اتصال به پوز برقرار نیست")]
+        [InlineData(4, "پوز متصل است", "پوز متصل نیست")]
+        public void AmountMinusOneIsTheConnectionTest(int device, string connected, string notConnected)
         {
-            Assert.Equal("اتصال به پوز برقرار است", Programs.Pay(1, 1, terminal.Address, "\"\"", "-1"));
-            Assert.Equal("اتصال به پوز برقرار نیست", Programs.Pay(1, 1, "127.0.0.1:" + Programs.ClosedPort(), "\"\"", "-1"));
+            Assert.Equal(connected, Programs.Pay(device, 1, terminal.Address, "\"\"", "-1"));
+            Assert.Equal(notConnected, Programs.Pay(device, 1, "127.0.0.1:" + Programs.ClosedPort(), "\"\"", "-1"));
         }
 
         [Fact]
@@ -46,7 +48,7 @@ namespace EasyPosNet1.Tests
         [Theory]
         [InlineData(4, "COM9", "no such file or directory")]
         [InlineData(7, "COM9", "تراکنش ارتباط با دستگاه ناموفق بود")]
-        [InlineData(8, "9", "خطای ارتباط")]
+        [InlineData(8, "COM9", "خطای ارتباط")]
         public void ComPortThatIsNotThereReportsTheDevicesFailure(int device, string com, string failure)
         {
             Assert.Equal(failure, Programs.Pay(device, 2, "\"\"", com, "5000"));
