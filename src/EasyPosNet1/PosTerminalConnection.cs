@@ -97,13 +97,15 @@ namespace PosTerminalClient
         private void OnSerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             var existing = _serialPort.ReadExisting();
-            if (existing != string.Empty)
+            _received += existing;
+            var novinPosResponse = ParseResponse(_received);
+            // The rest of the reply is still to come, or the timer waits for the first reply of type 2.
+            if (IsIncomplete(novinPosResponse) || _timer.Enabled)
             {
-                _received += existing;
-                var novinPosResponse = ParseResponse(existing);
-                RaiseResponse(novinPosResponse.ResponseText);
+                return;
             }
 
+            RaiseResponse(novinPosResponse.ResponseText);
             _serialPort.Close();
         }
 
@@ -149,15 +151,12 @@ namespace PosTerminalClient
                 var numArray = new byte[1024];
                 try
                 {
-                    var numBytes = _socket.Receive(numArray);
-                    var chars = new char[numBytes];
-                    Encoding.UTF8.GetDecoder().GetChars(numArray, 0, numBytes, chars, 0);
-                    _received = new string(chars);
-                    var novinPosResponse = ParseResponse(_received);
+                    var novinPosResponse = ReceiveResponse(numArray);
                     RaiseResponse(novinPosResponse.ResponseText);
                 }
                 catch (SocketException ex)
                 {
+                    RaiseResponse(ex.Message);
                     MessageBox.Show(ex.Message);
                     _socket.Close();
                     return;
@@ -174,31 +173,32 @@ namespace PosTerminalClient
                 var s = BuildMessage(1);
                 bytes = Encoding.ASCII.GetBytes(s);
                 var numArray = new byte[1024];
-                var numBytes = _socket.Receive(numArray);
-                var chars = new char[numBytes];
-                var decoder = Encoding.UTF8.GetDecoder();
-                decoder.GetChars(numArray, 0, numBytes, chars, 0);
-                var str3 = new string(chars);
-                var novinPosResponse = ParseResponse(str3);
-                if (!novinPosResponse.Valid || novinPosResponse.ResponseCode == 99)
+                try
                 {
-                    MessageBox.Show(str3);
-                    if (_socket.Connected)
+                    var novinPosResponse = ReceiveResponse(numArray);
+                    if (!novinPosResponse.Valid || novinPosResponse.ResponseCode == 99)
                     {
-                        _socket.Disconnect(false);
-                        _socket.Close();
+                        RaiseResponse(novinPosResponse.ResponseText);
+                        MessageBox.Show(_received);
+                        if (_socket.Connected)
+                        {
+                            _socket.Disconnect(false);
+                            _socket.Close();
+                        }
+
+                        return;
                     }
 
+                    _socket.Send(bytes);
+                    novinPosResponse = ReceiveResponse(numArray);
+                    RaiseResponse(novinPosResponse.ResponseText);
+                }
+                catch (SocketException ex)
+                {
+                    RaiseResponse(ex.Message);
+                    _socket.Close();
                     return;
                 }
-
-                _socket.Send(bytes);
-                numBytes = _socket.Receive(numArray);
-                chars = new char[numBytes];
-                decoder.GetChars(numArray, 0, numBytes, chars, 0);
-                _received = new string(chars);
-                novinPosResponse = ParseResponse(_received);
-                RaiseResponse(novinPosResponse.ResponseText);
             }
 
             if (_socket.Connected)
@@ -206,6 +206,28 @@ namespace PosTerminalClient
                 _socket.Disconnect(false);
                 _socket.Close();
             }
+        }
+
+        // Receives until the reply is whole, or the terminal closes the connection.
+        private NovinPosResponse ReceiveResponse(byte[] numArray)
+        {
+            _received = "";
+            var novinPosResponse = ParseResponse(_received);
+            var numBytes = 1;
+            while (numBytes > 0 && IsIncomplete(novinPosResponse))
+            {
+                numBytes = _socket.Receive(numArray);
+                _received += Encoding.UTF8.GetString(numArray, 0, numBytes);
+                novinPosResponse = ParseResponse(_received);
+            }
+
+            return novinPosResponse;
+        }
+
+        // What has come so far is the start of a reply, and the reply is not whole yet.
+        private bool IsIncomplete(NovinPosResponse response)
+        {
+            return !response.Valid && (_received.StartsWith("A000500") || "A000500".StartsWith(_received));
         }
 
         private string BuildMessage(int messageType)
@@ -313,10 +335,12 @@ namespace PosTerminalClient
             if (novinPosResponse.ResponseCode == 99)
             {
                 _timer.Stop();
+                RaiseResponse(novinPosResponse.ResponseText);
+                _serialPort.Close();
                 return;
             }
 
-            var str = BuildMessage(TransactionType);
+            var str = BuildMessage(1);
             var bytes = Encoding.ASCII.GetBytes(str);
             _serialPort.Write(bytes, 0, bytes.Length);
         }

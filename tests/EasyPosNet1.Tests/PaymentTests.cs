@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EasyPosNet1.Tests
@@ -43,6 +46,21 @@ namespace EasyPosNet1.Tests
         public void Device4ReportsATerminalItCannotReach()
         {
             Assert.Equal("connection refused", Programs.Pay(4, 1, "127.0.0.1:" + Programs.ClosedPort(), "\"\"", "5000"));
+        }
+
+        [Fact]
+        public void Device7ReportsAConnectionTheTerminalDrops()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<string> result = Task.Run(() => Programs.Pay(7, 1, "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "\"\"", "5000"));
+            using (Socket client = listener.AcceptSocket())
+            {
+                client.Receive(new byte[1024]);
+                client.LingerState = new LingerOption(true, 0);
+            }
+            Assert.Equal("connection reset by peer", result.Result);
+            listener.Stop();
         }
 
         [Theory]

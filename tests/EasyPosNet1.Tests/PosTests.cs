@@ -94,6 +94,7 @@ namespace EasyPosNet1.Tests
         [Theory]
         [InlineData(4, "0012EF007", "3900251", "موجودی کافی نیست")]
         [InlineData(4, "0005E", "F000", "0005ef000")]
+        [InlineData(7, "A00050002T1011012013", "0110110006120000", "تراکنش تایید شده")]
         public void ReplyInSeveralPartsIsReadWhole(int device, string first, string rest, string text)
         {
             Assert.Equal(text, AnswerOnce(device, 1, first, rest));
