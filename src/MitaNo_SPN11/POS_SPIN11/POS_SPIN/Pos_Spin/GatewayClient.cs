@@ -83,7 +83,7 @@ namespace Payment.Gateway
         {
             this.requestFields = new Dictionary<string, string>();
             this.response = new Response();
-            this.SetUserId("192.168.88.1");
+            this.SetIpAddress("192.168.88.1");
             this.SetDeviceKey("1000");
         }
 
@@ -142,7 +142,7 @@ namespace Payment.Gateway
                     if (strArray4.Length == 2)
                     {
                         str4 = str4 + "Basket_entry".PadLeft(2, ' ') + strArray4[0].Length.ToString().PadLeft(3, '0') + strArray4[0] + "Basket_price".PadLeft(2, ' ') + strArray4[1].Length.ToString().PadLeft(3, '0') + strArray4[1];
-                        text = text + "PE".PadLeft(2, ' ') + str4.Length.ToString().PadLeft(3, '0') + str4 + "PE".PadLeft(2, ' ') + str4.Length.ToString().PadLeft(3, '0') + str4;
+                        text = text + "PE".PadLeft(2, ' ') + str4.Length.ToString().PadLeft(3, '0') + str4;
                     }
                 }
             }
@@ -204,7 +204,7 @@ namespace Payment.Gateway
                 s += serialPort.ReadExisting();
             }
             int num = int.Parse(s.Substring(0, 4));
-            while (s.Length < num)
+            while (s.Length < num + 4)
             {
                 s += serialPort.ReadExisting();
             }
