@@ -370,13 +370,13 @@ namespace ValdaLor.Classes
                 res = rd.ReadToEnd();
                 rd.Close();
             }
-            catch (Exception e2)
+            catch (Exception)
             {
-                res = e2.Message;
+                // Not to be read now (the helper still writing it, or it is taken already): res stays "".
             }
 
-            // The helper ends its result with a line end: a text without one (the file still being written,
-            // or not to be read now) waits for the next change, and the first whole result is the only one.
+            // The helper ends its result with a line end: a text without one waits for the next change,
+            // and the first whole result is the only one.
             lock (w)
             {
                 if (!res.EndsWith("\n") || !w.EnableRaisingEvents)
