@@ -49,7 +49,7 @@ namespace EasyPosNet1.Tests
         }
 
         [Fact]
-        public void Device7ReportsAConnectionTheTerminalDrops()
+        public async Task Device7ReportsAConnectionTheTerminalDrops()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -59,7 +59,7 @@ namespace EasyPosNet1.Tests
                 client.Receive(new byte[1024]);
                 client.LingerState = new LingerOption(true, 0);
             }
-            Assert.Equal("connection reset by peer", result.Result);
+            Assert.Equal("connection reset by peer", await result);
             listener.Stop();
         }
 
