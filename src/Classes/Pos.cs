@@ -48,8 +48,8 @@ namespace ValdaLor.Classes
         System.Windows.Forms.Timer timer;
         FileSystemWatcher w;
         FileSystemWatcher resultWatcher;
-        private string baseDir = Streams.DMGPfGe0kX(-230882726 ^ 158018869 ^ -78236923);
-        private string outputDir = Streams.DMGPfGe0kX(unchecked(-544310934 + -1609044239) ^ 2141615339);
+        private string baseDir = Streams.GetString(-230882726 ^ 158018869 ^ -78236923);
+        private string outputDir = Streams.GetString(unchecked(-544310934 + -1609044239) ^ 2141615339);
 
         public delegate void ResultReceivedHandler(string res);
         public event ResultReceivedHandler ResultReceived;
@@ -57,20 +57,20 @@ namespace ValdaLor.Classes
         public static bool HasInitPos = false;
         public static Pos CurrentPos;
         public static string[] MethodList = new string[] {
-            Streams.DMGPfGe0kX(-2056897651 ^ -2056910197),
-            Streams.DMGPfGe0kX(-911809716 << 6 ^ 1773724196),
-            Streams.DMGPfGe0kX((1188345144 + -128940582) ^ 1059392090),
+            Streams.GetString(-2056897651 ^ -2056910197),
+            Streams.GetString(-911809716 << 6 ^ 1773724196),
+            Streams.GetString((1188345144 + -128940582) ^ 1059392090),
         };
         public static PosDevice[] PosDeviceList = new PosDevice[]
         {
-            new PosDevice( 1, Streams.DMGPfGe0kX(123960446 ^ 123948306) ),
-            new PosDevice( 2, Streams.DMGPfGe0kX(229109818 ^ 229097894) ),
-            new PosDevice( 3, Streams.DMGPfGe0kX(1024733281 ^ 1024721315) ),
-            new PosDevice( 4, Streams.DMGPfGe0kX(-120117336 ^ -120121784) ),
-            new PosDevice( 5, Streams.DMGPfGe0kX(596724997 ^ 596737815) ),
-            new PosDevice( 6, Streams.DMGPfGe0kX(unchecked(965226815 + 1306281608) ^ -2023471737) ),
-            new PosDevice( 7, Streams.DMGPfGe0kX(-885032977 ^ -885045863) ),
-            new PosDevice( 8, Streams.DMGPfGe0kX(-458180584 ^ -458192254) ),
+            new PosDevice( 1, Streams.GetString(123960446 ^ 123948306) ),
+            new PosDevice( 2, Streams.GetString(229109818 ^ 229097894) ),
+            new PosDevice( 3, Streams.GetString(1024733281 ^ 1024721315) ),
+            new PosDevice( 4, Streams.GetString(-120117336 ^ -120121784) ),
+            new PosDevice( 5, Streams.GetString(596724997 ^ 596737815) ),
+            new PosDevice( 6, Streams.GetString(unchecked(965226815 + 1306281608) ^ -2023471737) ),
+            new PosDevice( 7, Streams.GetString(-885032977 ^ -885045863) ),
+            new PosDevice( 8, Streams.GetString(-458180584 ^ -458192254) ),
         };
 
         public Pos() : this(0, "") { }
@@ -156,11 +156,11 @@ namespace ValdaLor.Classes
         {
             o = o.ToLower();
 
-            int index = o.IndexOf(Streams.DMGPfGe0kX(-559778097 ^ -559781321));
+            int index = o.IndexOf(Streams.GetString(-559778097 ^ -559781321));
             if (index >= 0)
             {
                 o = o.Substring(index + 5);
-                int end = o.IndexOf(Streams.DMGPfGe0kX(1938642395 ^ 1938639069));
+                int end = o.IndexOf(Streams.GetString(1938642395 ^ 1938639069));
                 if (end >= 0)
                 {
                     o = o.Substring(0, end);
@@ -172,7 +172,7 @@ namespace ValdaLor.Classes
 
         private void Timer_Tick(object sender, EventArgs e)
         {
-            ReturnResult(Streams.DMGPfGe0kX(-692314142 ^ -692321554));
+            ReturnResult(Streams.GetString(-692314142 ^ -692321554));
         }
 
         public void PosSend(double price)
@@ -181,7 +181,7 @@ namespace ValdaLor.Classes
             {
                 if (String.IsNullOrEmpty(IP))
                 {
-                    ReturnResult(Streams.DMGPfGe0kX(1024733281 ^ 1024732481));
+                    ReturnResult(Streams.GetString(1024733281 ^ 1024732481));
                     return;
                 }
 
@@ -190,19 +190,19 @@ namespace ValdaLor.Classes
             {
                 if (String.IsNullOrEmpty(Com))
                 {
-                    ReturnResult(Streams.DMGPfGe0kX(~-1800496925 ^ 1800501848));
+                    ReturnResult(Streams.GetString(~-1800496925 ^ 1800501848));
                     return;
                 }
 
                 if (SerialPort.GetPortNames().Length == 0)
                 {
-                    ReturnResult(Streams.DMGPfGe0kX(-1136629944 ^ -1136625118));
+                    ReturnResult(Streams.GetString(-1136629944 ^ -1136625118));
                     return;
                 }
             }
             else
             {
-                ReturnResult(Streams.DMGPfGe0kX(-230882726 ^ 158018869 ^ -78236983));
+                ReturnResult(Streams.GetString(-230882726 ^ 158018869 ^ -78236983));
                 return;
             }
 
@@ -224,23 +224,23 @@ namespace ValdaLor.Classes
 
                 case 2:
                     {
-                        OutputFile = string.Format(Streams.DMGPfGe0kX(-89216542 ^ -188390015 ^ 241947065), PCPoSID);
+                        OutputFile = string.Format(Streams.GetString(-89216542 ^ -188390015 ^ 241947065), PCPoSID);
                         PCPoSID = (PCPoSID + 1) % 10;
-                        SendByProcess(price, Streams.DMGPfGe0kX(-749442539 ^ -749439001));
+                        SendByProcess(price, Streams.GetString(-749442539 ^ -749439001));
                         break;
                     }
 
                 case 3:
                     {
-                        OutputFile = string.Format(Streams.DMGPfGe0kX(1571086868 ^ 1571093504), VeriunetID);
+                        OutputFile = string.Format(Streams.GetString(1571086868 ^ 1571093504), VeriunetID);
                         VeriunetID = (VeriunetID + 1) % 10;
-                        SendByProcess(price, Streams.DMGPfGe0kX(-458180584 ^ -458185164));
+                        SendByProcess(price, Streams.GetString(-458180584 ^ -458185164));
                         break;
                     }
 
                 default:
                     {
-                        ReturnResult(Streams.DMGPfGe0kX(-1623384179 ^ -1623391805));
+                        ReturnResult(Streams.GetString(-1623384179 ^ -1623391805));
                         break;
                     }
             }
@@ -318,9 +318,9 @@ namespace ValdaLor.Classes
 
         private void SendByProcess(double o, string s)
         {
-            Terminal = Terminal + (String.IsNullOrEmpty(Terminal) ? Streams.DMGPfGe0kX((-439142133 + 1152041428) ^ 712899231) : "");
-            IP = IP + (String.IsNullOrEmpty(IP) ? Streams.DMGPfGe0kX(-230882726 ^ 158018869 ^ -78237905) : "");
-            Com = Com + (String.IsNullOrEmpty(Com) ? Streams.DMGPfGe0kX(-424657008 ^ -424656944) : "");
+            Terminal = Terminal + (String.IsNullOrEmpty(Terminal) ? Streams.GetString((-439142133 + 1152041428) ^ 712899231) : "");
+            IP = IP + (String.IsNullOrEmpty(IP) ? Streams.GetString(-230882726 ^ 158018869 ^ -78237905) : "");
+            Com = Com + (String.IsNullOrEmpty(Com) ? Streams.GetString(-424657008 ^ -424656944) : "");
 
             w = new FileSystemWatcher
             {
@@ -334,7 +334,7 @@ namespace ValdaLor.Classes
             Proc.StartInfo = new ProcessStartInfo()
             {
                 FileName = s,
-                Arguments = string.Format(Streams.DMGPfGe0kX(739417590 ^ 739410806), new Object[]
+                Arguments = string.Format(Streams.GetString(739417590 ^ 739410806), new Object[]
                 {
                     PSPID,
                     DeviceID,
@@ -387,7 +387,7 @@ namespace ValdaLor.Classes
             }
 
             timer.Stop();
-            ReturnResult(res.Replace(Streams.DMGPfGe0kX(-1329276134 << 3 ^ -2044274120), ""));
+            ReturnResult(res.Replace(Streams.GetString(-1329276134 << 3 ^ -2044274120), ""));
 
             try
             {
@@ -397,7 +397,7 @@ namespace ValdaLor.Classes
 
         private string[] GetIPPort(string o)
         {
-            return IP.Contains(Streams.DMGPfGe0kX(-1824772695 ^ -1824771221)) ? o.Split(':') : new string[] { o };
+            return IP.Contains(Streams.GetString(-1824772695 ^ -1824771221)) ? o.Split(':') : new string[] { o };
         }
 
         private void SendToAds(double o)
@@ -453,22 +453,22 @@ namespace ValdaLor.Classes
 
         public void OnFinish(string message)
         {
-            ReturnResult(Streams.DMGPfGe0kX(-1420880532 >> 3 ^ -177603483) + message);
+            ReturnResult(Streams.GetString(-1420880532 >> 3 ^ -177603483) + message);
         }
 
         public void OnPosInquiryRequest(string data, string ip)
         {
             mPOS17000.InitLAN(ip);
-            mPOS17000.DoASyncPayment(data, "", Streams.DMGPfGe0kX(-1842743676 ^ -1842747292), DateTime.Now, this);
+            mPOS17000.DoASyncPayment(data, "", Streams.GetString(-1842743676 ^ -1842747292), DateTime.Now, this);
 
-            ReturnResult(Streams.DMGPfGe0kX(739417590 ^ 739410714) + ip + Streams.DMGPfGe0kX(-1788719964 ^ -1788718186) + data);
+            ReturnResult(Streams.GetString(739417590 ^ 739410714) + ip + Streams.GetString(-1788719964 ^ -1788718186) + data);
         }
 
         public PosInquiryTitleResponseModel OnTitleRequest()
         {
             return new PosInquiryTitleResponseModel
             {
-                Title = Streams.DMGPfGe0kX(1549253821 << 4 ^ -981740394),
+                Title = Streams.GetString(1549253821 << 4 ^ -981740394),
                 MinimumCharacter = 3,
                 MaximumCharacter = 6
             };
@@ -476,7 +476,7 @@ namespace ValdaLor.Classes
 
         public void OnTransactionDone(TransactionResult result)
         {
-            ReturnResult(Streams.DMGPfGe0kX(2045883614 ^ 2045881274) + result?.ToString());
+            ReturnResult(Streams.GetString(2045883614 ^ 2045881274) + result?.ToString());
         }
 
         private void SendToPC28580(double o)
@@ -504,12 +504,12 @@ namespace ValdaLor.Classes
             int v;
             if (!Int32.TryParse(o, out v))
             {
-                return Streams.DMGPfGe0kX((1041707441 + -724232347) ^ 317475040);
+                return Streams.GetString((1041707441 + -724232347) ^ 317475040);
             }
 
             if (v == 100)
             {
-                return Streams.DMGPfGe0kX(-723737178 ^ -723731928);
+                return Streams.GetString(-723737178 ^ -723731928);
             }
 
             int[] i1 = new int[] {
@@ -523,24 +523,24 @@ namespace ValdaLor.Classes
 
             string[] s1 = new string[]
             {
-                Streams.DMGPfGe0kX(-14269763 ^ 890486698 ^ -902438223), Streams.DMGPfGe0kX(1898552663 ^ 1898545829),
-                Streams.DMGPfGe0kX(1435222188 - 36894346 ^ 1398336074), Streams.DMGPfGe0kX(-1988972985 + 1726209553 ^ -262755170), Streams.DMGPfGe0kX(-156901057 - 191836020 ^ -348745487),
-                Streams.DMGPfGe0kX(-1031661043 ^ -1031652467), Streams.DMGPfGe0kX(1028094434 ^ 1028085782),
-                Streams.DMGPfGe0kX(-721241115 ^ -721249895), Streams.DMGPfGe0kX(1171748574 ^ 1171740132),
-                Streams.DMGPfGe0kX(-749442539 ^ -749450819), Streams.DMGPfGe0kX(1905222272 + -61754990 ^ 1843476466), Streams.DMGPfGe0kX(-749442539 ^ -749449715),
-                Streams.DMGPfGe0kX(389989174 ^ 389998502), Streams.DMGPfGe0kX(-14269763 ^ 890486698 ^ -902440499), Streams.DMGPfGe0kX(-1391021366 ^ -2083228130 ^ 784523764),
-                Streams.DMGPfGe0kX(895782183 >> 4 ^ 55994856), Streams.DMGPfGe0kX(-486970099 ^ -486979475),
-                Streams.DMGPfGe0kX(2144540004 ^ 2144547058), Streams.DMGPfGe0kX(-400449096 ^ 879658853 ^ -598801625), Streams.DMGPfGe0kX(1571086868 ^ 1571079250),
-                Streams.DMGPfGe0kX(-1438805116 ^ -1438796526), Streams.DMGPfGe0kX(101831615 ^ 101840055), Streams.DMGPfGe0kX(-1032423998 ^ -1032432986),
-                Streams.DMGPfGe0kX(153536792 << 5 ^ 618202310), Streams.DMGPfGe0kX(~-854436206 ^ 854425965), Streams.DMGPfGe0kX(-1444810016 ^ -1444816176),
-                Streams.DMGPfGe0kX(596724997 ^ 596731303), Streams.DMGPfGe0kX(-1421452678 << 1 ^ 1452056034), Streams.DMGPfGe0kX(-1411125140 ^ 578783783 ^ -1986243811), Streams.DMGPfGe0kX(~-854436206 ^ 854425797),
-                Streams.DMGPfGe0kX(-692314142 ^ -692308464), Streams.DMGPfGe0kX(-1031661043 ^ -1031655369), Streams.DMGPfGe0kX(1816752188 ^ -995503030 ^ -1461678344),
-                Streams.DMGPfGe0kX(1317482719 ^ 1317477331), Streams.DMGPfGe0kX(unchecked(1807245593 - -1251379887) ^ -1236352872), Streams.DMGPfGe0kX(2038782495 ^ 2038788513),
-                Streams.DMGPfGe0kX(-458180584 ^ -458189822), Streams.DMGPfGe0kX(173550481 << 5 ^ 1258643008), Streams.DMGPfGe0kX(1496764126 ^ 1496769038),
-                Streams.DMGPfGe0kX(-1548629818 << 2 ^ -1899557344), Streams.DMGPfGe0kX(1898552663 ^ 1898557649), Streams.DMGPfGe0kX(-1623384179 ^ -1623379537),
-                Streams.DMGPfGe0kX(~-2032412128 ^ 2032405433), Streams.DMGPfGe0kX(2017961737 ^ 2017954249), Streams.DMGPfGe0kX(-1988972985 + 1726209553 ^ -262757564),
-                Streams.DMGPfGe0kX(-400449096 ^ 879658853 ^ -598799987), Streams.DMGPfGe0kX(895782183 >> 4 ^ 55994190), Streams.DMGPfGe0kX(1041707441 + -724232347 ^ 317482702),
-                Streams.DMGPfGe0kX(173550481 << 5 ^ 1258635792), Streams.DMGPfGe0kX(389989174 ^ 390001504), Streams.DMGPfGe0kX(-143119105 ^ -143123359),
+                Streams.GetString(-14269763 ^ 890486698 ^ -902438223), Streams.GetString(1898552663 ^ 1898545829),
+                Streams.GetString(1435222188 - 36894346 ^ 1398336074), Streams.GetString(-1988972985 + 1726209553 ^ -262755170), Streams.GetString(-156901057 - 191836020 ^ -348745487),
+                Streams.GetString(-1031661043 ^ -1031652467), Streams.GetString(1028094434 ^ 1028085782),
+                Streams.GetString(-721241115 ^ -721249895), Streams.GetString(1171748574 ^ 1171740132),
+                Streams.GetString(-749442539 ^ -749450819), Streams.GetString(1905222272 + -61754990 ^ 1843476466), Streams.GetString(-749442539 ^ -749449715),
+                Streams.GetString(389989174 ^ 389998502), Streams.GetString(-14269763 ^ 890486698 ^ -902440499), Streams.GetString(-1391021366 ^ -2083228130 ^ 784523764),
+                Streams.GetString(895782183 >> 4 ^ 55994856), Streams.GetString(-486970099 ^ -486979475),
+                Streams.GetString(2144540004 ^ 2144547058), Streams.GetString(-400449096 ^ 879658853 ^ -598801625), Streams.GetString(1571086868 ^ 1571079250),
+                Streams.GetString(-1438805116 ^ -1438796526), Streams.GetString(101831615 ^ 101840055), Streams.GetString(-1032423998 ^ -1032432986),
+                Streams.GetString(153536792 << 5 ^ 618202310), Streams.GetString(~-854436206 ^ 854425965), Streams.GetString(-1444810016 ^ -1444816176),
+                Streams.GetString(596724997 ^ 596731303), Streams.GetString(-1421452678 << 1 ^ 1452056034), Streams.GetString(-1411125140 ^ 578783783 ^ -1986243811), Streams.GetString(~-854436206 ^ 854425797),
+                Streams.GetString(-692314142 ^ -692308464), Streams.GetString(-1031661043 ^ -1031655369), Streams.GetString(1816752188 ^ -995503030 ^ -1461678344),
+                Streams.GetString(1317482719 ^ 1317477331), Streams.GetString(unchecked(1807245593 - -1251379887) ^ -1236352872), Streams.GetString(2038782495 ^ 2038788513),
+                Streams.GetString(-458180584 ^ -458189822), Streams.GetString(173550481 << 5 ^ 1258643008), Streams.GetString(1496764126 ^ 1496769038),
+                Streams.GetString(-1548629818 << 2 ^ -1899557344), Streams.GetString(1898552663 ^ 1898557649), Streams.GetString(-1623384179 ^ -1623379537),
+                Streams.GetString(~-2032412128 ^ 2032405433), Streams.GetString(2017961737 ^ 2017954249), Streams.GetString(-1988972985 + 1726209553 ^ -262757564),
+                Streams.GetString(-400449096 ^ 879658853 ^ -598799987), Streams.GetString(895782183 >> 4 ^ 55994190), Streams.GetString(1041707441 + -724232347 ^ 317482702),
+                Streams.GetString(173550481 << 5 ^ 1258635792), Streams.GetString(389989174 ^ 390001504), Streams.GetString(-143119105 ^ -143123359),
             };
 
             for (int i = 0; i < i1.Length; i++)
@@ -550,7 +550,7 @@ namespace ValdaLor.Classes
                     return s1[i];
                 }
             }
-            return Streams.DMGPfGe0kX(-1391021366 ^ -2083228130 ^ 784528492);
+            return Streams.GetString(-1391021366 ^ -2083228130 ^ 784528492);
         }
 
         private void SendToPCPOS(double o)
@@ -597,13 +597,13 @@ namespace ValdaLor.Classes
                 string res = rd.ReadToEnd();
                 rd.Close();
 
-                if (res.ToLower().Contains(Streams.DMGPfGe0kX(-133781737 ^ -133785651)))
+                if (res.ToLower().Contains(Streams.GetString(-133781737 ^ -133785651)))
                 {
-                    ReturnResult(Streams.DMGPfGe0kX(963138763 ^ 963136325));
+                    ReturnResult(Streams.GetString(963138763 ^ 963136325));
                 }
                 else
                 {
-                    int endstr = res.ToLower().IndexOf(Streams.DMGPfGe0kX(338964827 ^ 338952621));
+                    int endstr = res.ToLower().IndexOf(Streams.GetString(338964827 ^ 338952621));
                     if (endstr < 0)
                     {
                         endstr = res.Length;
@@ -732,7 +732,7 @@ namespace ValdaLor.Classes
                     return;
                 }
 
-                Owner.newPerson.PcStarterPurchase(Amount.ToString(Streams.DMGPfGe0kX(-1623384179 ^ -1623384539)), "", "", "", "", "", "", -1, null, -1L);
+                Owner.newPerson.PcStarterPurchase(Amount.ToString(Streams.GetString(-1623384179 ^ -1623384539)), "", "", "", "", "", "", -1, null, -1L);
             }
         }
 
@@ -760,14 +760,14 @@ namespace ValdaLor.Classes
 
                     if (!client.Connected)
                     {
-                        MessageBox.Show(Streams.DMGPfGe0kX(-1812403129 ^ -1812406641));
+                        MessageBox.Show(Streams.GetString(-1812403129 ^ -1812406641));
                         return;
                     }
 
                     NetworkStream stream = client.GetStream();
-                    string request = Streams.DMGPfGe0kX(389248081 ^ 389236397);
-                    request = string.Concat(request, Streams.DMGPfGe0kX((-439142133 + 1152041428) ^ 712886779), Amount.ToString());
-                    request += Streams.DMGPfGe0kX((1188345144 + -128940582) ^ 1059391570);
+                    string request = Streams.GetString(389248081 ^ 389236397);
+                    request = string.Concat(request, Streams.GetString((-439142133 + 1152041428) ^ 712886779), Amount.ToString());
+                    request += Streams.GetString((1188345144 + -128940582) ^ 1059391570);
                     byte[] data = Encoding.ASCII.GetBytes(request);
                     stream.Write(data, 0, data.Length);
                     stream.ReadTimeout = 180000;
@@ -777,7 +777,7 @@ namespace ValdaLor.Classes
                     string code = "";
                     foreach (KeyValuePair<string, string> pair in values)
                     {
-                        if (pair.Key == Streams.DMGPfGe0kX(-1942822536 << 2 ^ 818656936))
+                        if (pair.Key == Streams.GetString(-1942822536 << 2 ^ 818656936))
                         {
                             code = pair.Value;
                         }
@@ -790,7 +790,7 @@ namespace ValdaLor.Classes
                 {
                     try
                     {
-                        Owner.ReturnResult(Streams.DMGPfGe0kX(-133781737 ^ -133786505));
+                        Owner.ReturnResult(Streams.GetString(-133781737 ^ -133786505));
                         try
                         {
                             client?.Close();
@@ -813,21 +813,21 @@ namespace ValdaLor.Classes
                 connection.POSPC_TCPCOMMU_SocketRecTimeout = 60000;
                 if (Owner.ConType == 1)
                 {
-                    connection.CommunicationType = Streams.DMGPfGe0kX(895782183 >> 4 ^ 55999738);
+                    connection.CommunicationType = Streams.GetString(895782183 >> 4 ^ 55999738);
                     string[] addr = Owner.GetIPPort(Owner.IP);
                     connection.POS_IP = addr[0];
                     connection.POS_PORTtcp = addr.Length > 1 ? int.Parse(addr[1]) : 1024;
                 }
                 else
                 {
-                    connection.CommunicationType = Streams.DMGPfGe0kX(~1239020097 ^ -1239008890);
+                    connection.CommunicationType = Streams.GetString(~1239020097 ^ -1239008890);
                     connection.PC_PORT_Name = Owner.Com;
                     connection.PC_PORT_BaudRate = 9600;
                 }
 
                 try
                 {
-                    POS_PC_v3.Result result = new POS_PC_v3.Transaction(connection).Debits_Goods_And_Service(Streams.DMGPfGe0kX(-663740763 ^ -663740659), "", Streams.DMGPfGe0kX(-118778286 ^ -118778704), Amount.ToString(), "", "", "");
+                    POS_PC_v3.Result result = new POS_PC_v3.Transaction(connection).Debits_Goods_And_Service(Streams.GetString(-663740763 ^ -663740659), "", Streams.GetString(-118778286 ^ -118778704), Amount.ToString(), "", "", "");
                     Owner.ReturnResult(Owner.GetReturnCodeText(result.ReturnCode.ToString()));
                 }
                 catch (Exception ex)
@@ -844,7 +844,7 @@ namespace ValdaLor.Classes
 
             internal void WriteRequestFile()
             {
-                string fileName = string.Concat(Streams.DMGPfGe0kX(unchecked(-1420285748 - 2058931665) ^ 815754931), DateTime.Now.ToString(Streams.DMGPfGe0kX(-1942822536 << 2 ^ 818655668)), Streams.DMGPfGe0kX(229109818 ^ 229098572));
+                string fileName = string.Concat(Streams.GetString(unchecked(-1420285748 - 2058931665) ^ 815754931), DateTime.Now.ToString(Streams.GetString(-1942822536 << 2 ^ 818655668)), Streams.GetString(229109818 ^ 229098572));
 
                 Owner.resultWatcher = new FileSystemWatcher
                 {
@@ -854,29 +854,29 @@ namespace ValdaLor.Classes
                 };
                 Owner.resultWatcher.Changed += Owner.w_Created;
 
-                string request = string.Concat(Streams.DMGPfGe0kX(1898552663 ^ 1898555861), Amount.ToString());
+                string request = string.Concat(Streams.GetString(1898552663 ^ 1898555861), Amount.ToString());
                 if (Owner.ConType == 3)
                 {
-                    request += Streams.DMGPfGe0kX(-1711195093 ^ -1711208257);
+                    request += Streams.GetString(-1711195093 ^ -1711208257);
                     string[] addr = Owner.GetIPPort(Owner.IP);
                     if (addr.Length > 1)
                     {
-                        request = string.Concat(request, Streams.DMGPfGe0kX(-1032423998 ^ -1032437394), addr[0]);
-                        request = string.Concat(request, Streams.DMGPfGe0kX(-723737178 ^ -723742436), addr[1]);
+                        request = string.Concat(request, Streams.GetString(-1032423998 ^ -1032437394), addr[0]);
+                        request = string.Concat(request, Streams.GetString(-723737178 ^ -723742436), addr[1]);
                     }
                     else
                     {
-                        request = string.Concat(request, Streams.DMGPfGe0kX(-1548629818 << 2 ^ -1899554892), Owner.IP);
-                        request += Streams.DMGPfGe0kX(-1411125140 ^ 578783783 ^ -1986244985);
+                        request = string.Concat(request, Streams.GetString(-1548629818 << 2 ^ -1899554892), Owner.IP);
+                        request += Streams.GetString(-1411125140 ^ 578783783 ^ -1986244985);
                     }
                 }
                 else
                 {
-                    request += Streams.DMGPfGe0kX(-89216542 ^ -188390015 ^ 241956997);
-                    request = string.Concat(request, Streams.DMGPfGe0kX(2016605655 ^ 2016592083), Owner.Com);
+                    request += Streams.GetString(-89216542 ^ -188390015 ^ 241956997);
+                    request = string.Concat(request, Streams.GetString(2016605655 ^ 2016592083), Owner.Com);
                 }
 
-                StreamWriter writer = new StreamWriter(string.Concat(Owner.baseDir, Streams.DMGPfGe0kX(-1411125140 ^ 578783783 ^ -1986244777), fileName));
+                StreamWriter writer = new StreamWriter(string.Concat(Owner.baseDir, Streams.GetString(-1411125140 ^ 578783783 ^ -1986244777), fileName));
                 writer.Write(request);
                 writer.Close();
             }
@@ -893,11 +893,11 @@ namespace ValdaLor.Classes
                 {
                     if (Owner.myMADAPos.TestConnection())
                     {
-                        Owner.ReturnResult(Streams.DMGPfGe0kX(1496764126 ^ 1496775676));
+                        Owner.ReturnResult(Streams.GetString(1496764126 ^ 1496775676));
                         return;
                     }
 
-                    Owner.ReturnResult(Streams.DMGPfGe0kX((-1988972985 + 1726209553) ^ -262751900));
+                    Owner.ReturnResult(Streams.GetString((-1988972985 + 1726209553) ^ -262751900));
                     return;
                 }
 
@@ -969,7 +969,7 @@ namespace ValdaLor.Classes
                     PcPosClassLibrary.RecievedData data = pcPos.SyncSale((long)Amount);
                     if (data == null)
                     {
-                        Owner.ReturnResult(Streams.DMGPfGe0kX(1554312181 ^ 1554308769));
+                        Owner.ReturnResult(Streams.GetString(1554312181 ^ 1554308769));
                     }
                     else if (data.HasError)
                     {
@@ -977,7 +977,7 @@ namespace ValdaLor.Classes
                     }
                     else
                     {
-                        Owner.ReturnResult(Streams.DMGPfGe0kX(unchecked(-544310934 + -1609044239) ^ 2141609409));
+                        Owner.ReturnResult(Streams.GetString(unchecked(-544310934 + -1609044239) ^ 2141609409));
                     }
 
                     pcPos.Close();
@@ -998,7 +998,7 @@ namespace ValdaLor.Classes
             {
                 if (Amount < 0)
                 {
-                    inquiryClient.Amount = Streams.DMGPfGe0kX(-1623384179 ^ -1623381409);
+                    inquiryClient.Amount = Streams.GetString(-1623384179 ^ -1623381409);
                     inquiryClient.Send();
                     return;
                 }
@@ -1054,7 +1054,7 @@ namespace ValdaLor.Classes
                     int code = message.SendMessage(1);
                     if (code == 0)
                     {
-                        Owner.ReturnResult(Streams.DMGPfGe0kX(-723737178 ^ -723731928));
+                        Owner.ReturnResult(Streams.GetString(-723737178 ^ -723731928));
                         return;
                     }
 
@@ -1062,64 +1062,64 @@ namespace ValdaLor.Classes
                     switch (code)
                     {
                         case 1:
-                            text = Streams.DMGPfGe0kX(153536792 << 5 ^ 618206944);
+                            text = Streams.GetString(153536792 << 5 ^ 618206944);
                             break;
                         case 2:
-                            text = Streams.DMGPfGe0kX(-1466556659 ^ -1466553609);
+                            text = Streams.GetString(-1466556659 ^ -1466553609);
                             break;
                         case 3:
-                            text = Streams.DMGPfGe0kX(-1438805116 ^ -1438800496);
+                            text = Streams.GetString(-1438805116 ^ -1438800496);
                             break;
                         case 4:
-                            text = Streams.DMGPfGe0kX(-160436444 ^ -160442104);
+                            text = Streams.GetString(-160436444 ^ -160442104);
                             break;
                         case 5:
-                            text = Streams.DMGPfGe0kX(unchecked(-1420285748 - 2058931665) ^ 815754429);
+                            text = Streams.GetString(unchecked(-1420285748 - 2058931665) ^ 815754429);
                             break;
                         case 6:
-                            text = Streams.DMGPfGe0kX(-1421452678 << 1 ^ 1452049042);
+                            text = Streams.GetString(-1421452678 << 1 ^ 1452049042);
                             break;
                         case 7:
-                            text = Streams.DMGPfGe0kX(unchecked(1807245593 - -1251379887) ^ -1236345526);
+                            text = Streams.GetString(unchecked(1807245593 - -1251379887) ^ -1236345526);
                             break;
                         case 8:
-                            text = Streams.DMGPfGe0kX(-1329276134 << 3 ^ -2044268938);
+                            text = Streams.GetString(-1329276134 << 3 ^ -2044268938);
                             break;
                         case 9:
-                            text = Streams.DMGPfGe0kX(~2090895140 ^ -2090906085);
+                            text = Streams.GetString(~2090895140 ^ -2090906085);
                             break;
                         case 10:
-                            text = Streams.DMGPfGe0kX(-424657008 ^ -424670900);
+                            text = Streams.GetString(-424657008 ^ -424670900);
                             break;
                         case 11:
-                            text = Streams.DMGPfGe0kX((-1180511358 + 695021941) ^ -485477885);
+                            text = Streams.GetString((-1180511358 + 695021941) ^ -485477885);
                             break;
                         case 12:
-                            text = Streams.DMGPfGe0kX(1158999970 ^ 1158994104);
+                            text = Streams.GetString(1158999970 ^ 1158994104);
                             break;
                         case 13:
-                            text = Streams.DMGPfGe0kX(-692314142 ^ -692311844);
+                            text = Streams.GetString(-692314142 ^ -692311844);
                             break;
                         case 50:
-                            text = Streams.DMGPfGe0kX(-1788719964 ^ -1788707846);
+                            text = Streams.GetString(-1788719964 ^ -1788707846);
                             break;
                         case 51:
-                            text = Streams.DMGPfGe0kX(-486970099 ^ -486974817);
+                            text = Streams.GetString(-486970099 ^ -486974817);
                             break;
                         case 55:
-                            text = Streams.DMGPfGe0kX(-486970099 ^ -486974781);
+                            text = Streams.GetString(-486970099 ^ -486974781);
                             break;
                         case 57:
-                            text = Streams.DMGPfGe0kX(-118778286 ^ -118775368);
+                            text = Streams.GetString(-118778286 ^ -118775368);
                             break;
                         case 98:
-                            text = Streams.DMGPfGe0kX(-2056897651 ^ -2056911943);
+                            text = Streams.GetString(-2056897651 ^ -2056911943);
                             break;
                         case 99:
-                            text = Streams.DMGPfGe0kX(-400449096 ^ 879658853 ^ -598796699);
+                            text = Streams.GetString(-400449096 ^ 879658853 ^ -598796699);
                             break;
                         default:
-                            text = string.Concat(Streams.DMGPfGe0kX(-1391021366 ^ -2083228130 ^ 784530562), code.ToString());
+                            text = string.Concat(Streams.GetString(-1391021366 ^ -2083228130 ^ 784530562), code.ToString());
                             break;
                     }
 

@@ -144,7 +144,7 @@ namespace Support
             { 14422, "کد خطا: " },
         };
 
-        public static string DMGPfGe0kX(int key)
+        public static string GetString(int key)
         {
             return Table[key];
         }
