@@ -41,7 +41,7 @@ namespace ValdaLor.Classes
         static int PCPoSID = 0;
         static int VeriunetID = 0;
 
-        PcPosFactory newPerson;
+        PcPosFactory pcPosFactory;
         PCPos mPOS17000;
 
         GatewayClient myMADAPos;
@@ -83,8 +83,8 @@ namespace ValdaLor.Classes
             timer.Interval = 60000;
             timer.Tick += Timer_Tick;
 
-            this.newPerson = new PcPosFactory();
-            this.newPerson.PosResultReceived += PassPosResultMessage;
+            this.pcPosFactory = new PcPosFactory();
+            this.pcPosFactory.PosResultReceived += PassPosResultMessage;
 
             this.mPOS17000 = new PCPos(17000);
             this.mPOS17000.ListenPos(this);
@@ -136,38 +136,38 @@ namespace ValdaLor.Classes
             };
         }
 
-        private void ReturnResult(string o)
+        private void ReturnResult(string result)
         {
             timer.Stop();
             if (ResultReceived != null)
             {
-                if (String.IsNullOrEmpty(o))
+                if (String.IsNullOrEmpty(result))
                 {
                     ResultReceived("");
                 }
                 else
                 {
-                    ResultReceived(GetResultText(o));
+                    ResultReceived(GetResultText(result));
                 }
             }
         }
 
-        private string GetResultText(string o)
+        private string GetResultText(string result)
         {
-            o = o.ToLower();
+            result = result.ToLower();
 
-            int index = o.IndexOf(Streams.GetString(-559778097 ^ -559781321));
+            int index = result.IndexOf(Streams.GetString(-559778097 ^ -559781321));
             if (index >= 0)
             {
-                o = o.Substring(index + 5);
-                int end = o.IndexOf(Streams.GetString(1938642395 ^ 1938639069));
+                result = result.Substring(index + 5);
+                int end = result.IndexOf(Streams.GetString(1938642395 ^ 1938639069));
                 if (end >= 0)
                 {
-                    o = o.Substring(0, end);
+                    result = result.Substring(0, end);
                 }
             }
 
-            return o.Trim();
+            return result.Trim();
         }
 
         private void Timer_Tick(object sender, EventArgs e)
@@ -246,19 +246,19 @@ namespace ValdaLor.Classes
             }
         }
 
-        private void SendToPOSByPlugin(double o)
+        private void SendToPOSByPlugin(double price)
         {
             switch (DeviceID)
             {
                 case 1:
                     {
-                        SendToAds(o);
+                        SendToAds(price);
                         break;
                     }
 
                 case 2:
                     {
-                        Sendto17000(o);
+                        Sendto17000(price);
                         break;
                     }
 
@@ -266,11 +266,11 @@ namespace ValdaLor.Classes
                     {
                         if (ConType == 1 || ConType == 2)
                         {
-                            SendToVeriunet(o);
+                            SendToVeriunet(price);
                         }
                         else if (ConType == 3)
                         {
-                            SendToPC28580(o);
+                            SendToPC28580(price);
                         }
 
                         break;
@@ -280,11 +280,11 @@ namespace ValdaLor.Classes
                     {
                         if (ConType == 1 || ConType == 2)
                         {
-                            SendToPCPOS(o);
+                            SendToPCPOS(price);
                         }
                         else if (ConType == 3 || ConType == 4)
                         {
-                            SendToMada(o);
+                            SendToMada(price);
                         }
 
                         break;
@@ -292,31 +292,31 @@ namespace ValdaLor.Classes
 
                 case 5:
                     {
-                        SendToSadad(o);
+                        SendToSadad(price);
                         break;
                     }
 
                 case 6:
                     {
-                        SendToPcPOS(o);
+                        SendToPcPOS(price);
                         break;
                     }
 
                 case 7:
                     {
-                        SendToWP1120(o);
+                        SendToWP1120(price);
                         break;
                     }
 
                 case 8:
                     {
-                        SendToVPCPOS(o);
+                        SendToVPCPOS(price);
                         break;
                     }
             }
         }
 
-        private void SendByProcess(double o, string s)
+        private void SendByProcess(double price, string program)
         {
             Terminal = Terminal + (String.IsNullOrEmpty(Terminal) ? Streams.GetString((-439142133 + 1152041428) ^ 712899231) : "");
             IP = IP + (String.IsNullOrEmpty(IP) ? Streams.GetString(-230882726 ^ 158018869 ^ -78237905) : "");
@@ -330,21 +330,19 @@ namespace ValdaLor.Classes
             };
             w.Changed += W_Changed;
 
-            Process Proc = new Process();
-            Proc.StartInfo = new ProcessStartInfo()
+            Process process = new Process();
+            process.StartInfo = new ProcessStartInfo()
             {
-                FileName = s,
-                Arguments = string.Format(Streams.GetString(739417590 ^ 739410806), new Object[]
-                {
+                FileName = program,
+                Arguments = string.Format(Streams.GetString(739417590 ^ 739410806),
                     PSPID,
                     DeviceID,
                     Terminal,
                     ConType,
                     IP,
                     Com,
-                    o.ToString(),
-                    OutputFile
-                }),
+                    price.ToString(),
+                    OutputFile),
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
@@ -352,7 +350,7 @@ namespace ValdaLor.Classes
             timer.Start();
             try
             {
-                Proc.Start();
+                process.Start();
             }
             catch (Exception e)
             {
@@ -395,30 +393,29 @@ namespace ValdaLor.Classes
             } catch { }
         }
 
-        private string[] GetIPPort(string o)
+        private string[] GetIPPort(string address)
         {
-            return IP.Contains(Streams.GetString(-1824772695 ^ -1824771221)) ? o.Split(':') : new string[] { o };
+            return IP.Contains(Streams.GetString(-1824772695 ^ -1824771221)) ? address.Split(':') : new string[] { address };
         }
 
-        private void SendToAds(double o)
+        private void SendToAds(double price)
         {
-            PurchaseWorker obj = new PurchaseWorker();
-            obj.Amount = o;
-            obj.Owner = this;
+            PurchaseWorker worker = new PurchaseWorker();
+            worker.Amount = price;
+            worker.Owner = this;
 
             if (ConType == 1)
             {
-                newPerson.SetLan(IP);
+                pcPosFactory.SetLan(IP);
             }
             else if (ConType == 2)
             {
-                newPerson.SetCom(Com);
+                pcPosFactory.SetCom(Com);
             }
 
-            newPerson.Initialization(SSP1126.PcPos.Infrastructure.ResponseLanguage.Persian, 3, SSP1126.PcPos.Infrastructure.AsyncType.Async);
+            pcPosFactory.Initialization(ResponseLanguage.Persian, 3, AsyncType.Async);
 
-            Thread mm = new Thread(obj.RunPurchase);
-            mm.Start();
+            new Thread(worker.RunPurchase).Start();
         }
 
         private void PassPosResultMessage(SSP1126.PcPos.Infrastructure.PosResult value)
@@ -426,12 +423,12 @@ namespace ValdaLor.Classes
             ReturnResult(value.ResponseDescription);
         }
 
-        private void Sendto17000(double o)
+        private void Sendto17000(double price)
         {
-            string[] s = GetIPPort(IP);
-            if (s.Length > 1)
+            string[] addr = GetIPPort(IP);
+            if (addr.Length > 1)
             {
-                mPOS17000 = new PCPos(int.Parse(s[1]));
+                mPOS17000 = new PCPos(int.Parse(addr[1]));
             }
             else
             {
@@ -441,14 +438,14 @@ namespace ValdaLor.Classes
 
             if (ConType == 1)
             {
-                mPOS17000.InitLAN(s[0]);
+                mPOS17000.InitLAN(addr[0]);
             }
             else if (ConType == 2)
             {
                 mPOS17000.InitSerial(Com, 115200);
             }
 
-            mPOS17000.DoASyncPayment(o.ToString(), "", "", DateTime.Now, this);
+            mPOS17000.DoASyncPayment(price.ToString(), "", "", DateTime.Now, this);
         }
 
         public void OnFinish(string message)
@@ -479,40 +476,38 @@ namespace ValdaLor.Classes
             ReturnResult(Streams.GetString(2045883614 ^ 2045881274) + result?.ToString());
         }
 
-        private void SendToPC28580(double o)
+        private void SendToPC28580(double price)
         {
-            SocketRequestWorker obj = new SocketRequestWorker();
-            obj.Owner = this;
-            obj.Amount = o;
+            SocketRequestWorker worker = new SocketRequestWorker();
+            worker.Owner = this;
+            worker.Amount = price;
 
-            Thread mm = new Thread(obj.RunRequest);
-            mm.Start();
+            new Thread(worker.RunRequest).Start();
         }
 
-        private void SendToVeriunet(double o)
+        private void SendToVeriunet(double price)
         {
-            DebitWorker obj = new DebitWorker();
-            obj.Owner = this;
-            obj.Amount = o;
+            DebitWorker worker = new DebitWorker();
+            worker.Owner = this;
+            worker.Amount = price;
 
-            Thread mm = new Thread(obj.RunDebit);
-            mm.Start();
+            new Thread(worker.RunDebit).Start();
         }
 
-        private string GetReturnCodeText(string o)
+        private string GetReturnCodeText(string returnCode)
         {
-            int v;
-            if (!Int32.TryParse(o, out v))
+            int code;
+            if (!Int32.TryParse(returnCode, out code))
             {
                 return Streams.GetString((1041707441 + -724232347) ^ 317475040);
             }
 
-            if (v == 100)
+            if (code == 100)
             {
                 return Streams.GetString(-723737178 ^ -723731928);
             }
 
-            int[] i1 = new int[] {
+            int[] codes = new int[] {
                 101, 102, 103, 104, 105, 106, 107, 108, 109, 110,
                 111, 112, 113, 114, 115, 116, 117, 118, 119, 120,
                 121, 122, 123, 124, 125, 126, 127, 128, 129, 130,
@@ -521,7 +516,7 @@ namespace ValdaLor.Classes
                 200
             };
 
-            string[] s1 = new string[]
+            string[] texts = new string[]
             {
                 Streams.GetString(-14269763 ^ 890486698 ^ -902438223), Streams.GetString(1898552663 ^ 1898545829),
                 Streams.GetString(1435222188 - 36894346 ^ 1398336074), Streams.GetString(-1988972985 + 1726209553 ^ -262755170), Streams.GetString(-156901057 - 191836020 ^ -348745487),
@@ -543,21 +538,21 @@ namespace ValdaLor.Classes
                 Streams.GetString(173550481 << 5 ^ 1258635792), Streams.GetString(389989174 ^ 390001504), Streams.GetString(-143119105 ^ -143123359),
             };
 
-            for (int i = 0; i < i1.Length; i++)
+            for (int i = 0; i < codes.Length; i++)
             {
-                if (i1[i] == v)
+                if (codes[i] == code)
                 {
-                    return s1[i];
+                    return texts[i];
                 }
             }
             return Streams.GetString(-1391021366 ^ -2083228130 ^ 784528492);
         }
 
-        private void SendToPCPOS(double o)
+        private void SendToPCPOS(double price)
         {
-            ConnectionWorker obj = new ConnectionWorker();
-            obj.Amount = o;
-            obj.Owner = this;
+            ConnectionWorker worker = new ConnectionWorker();
+            worker.Amount = price;
+            worker.Owner = this;
 
             timer.Start();
 
@@ -582,13 +577,12 @@ namespace ValdaLor.Classes
                 myMADAPos.SetPortName(Com);
             }
 
-            myMADAPos.SetHost(obj.Amount.ToString());
+            myMADAPos.SetHost(worker.Amount.ToString());
 
-            Thread mm = new Thread(obj.RunConnectionCheck);
-            mm.Start();
+            new Thread(worker.RunConnectionCheck).Start();
         }
 
-        private void w_Created(object sender, FileSystemEventArgs e)
+        private void ResultWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             timer.Stop();
             try
@@ -614,8 +608,7 @@ namespace ValdaLor.Classes
             }
             catch (Exception e2)
             {
-                string res = e2.Message;
-                ReturnResult(res);
+                ReturnResult(e2.Message);
             }
             finally
             {
@@ -626,97 +619,92 @@ namespace ValdaLor.Classes
             }
         }
 
-        private void SendToMada(double o)
+        private void SendToMada(double price)
         {
-            RequestFileWorker obj = new RequestFileWorker();
-            obj.Owner = this;
-            obj.Amount = o;
+            RequestFileWorker worker = new RequestFileWorker();
+            worker.Owner = this;
+            worker.Amount = price;
 
             timer.Start();
-            Thread mm = new Thread(obj.WriteRequestFile);
-            mm.Start();
+            new Thread(worker.WriteRequestFile).Start();
         }
 
-        void MassageToPos(string o)
+        void MassageToPos(string response)
         {
             int code;
             if (!int.TryParse(myMADAPos.GetResponse().GetTrxnResp(), out code))
             {
                 // No response code: the reply, or why none came, is the result.
-                ReturnResult(o);
+                ReturnResult(response);
                 return;
             }
 
             ReturnResult(myMADAPos.GetResponse().ResponseText(code));
         }
 
-        private void SendToSadad(double o)
+        private void SendToSadad(double price)
         {
-            SadadSaleWorker obj = new SadadSaleWorker();
-            obj.Owner = this;
-            obj.Amount = o;
+            SadadSaleWorker worker = new SadadSaleWorker();
+            worker.Owner = this;
+            worker.Amount = price;
 
-            Thread mm = new Thread(obj.RunSadadSale);
-            mm.Start();
+            new Thread(worker.RunSadadSale).Start();
         }
 
         private void SendToPcPOS(double price)
         {
-            PcPosLibSaleWorker obj = new PcPosLibSaleWorker();
-            obj.Owner = this;
-            obj.Amount = price;
+            PcPosLibSaleWorker worker = new PcPosLibSaleWorker();
+            worker.Owner = this;
+            worker.Amount = price;
 
-            Thread mm = new Thread(obj.RunPcPosLibSale);
-            mm.Start();
+            new Thread(worker.RunPcPosLibSale).Start();
         }
 
-        void SendToWP1120(double o)
+        void SendToWP1120(double price)
         {
-            InquiryWorker obj = new InquiryWorker();
-            obj.Amount = o;
-            obj.inquiryClient = new PosTerminalConnection();
+            InquiryWorker worker = new InquiryWorker();
+            worker.Amount = price;
+            worker.inquiryClient = new PosTerminalConnection();
 
             if (ConType == 1)
             {
-                obj.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Tcpip;
+                worker.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Tcpip;
                 string[] addr = GetIPPort(IP);
                 if (addr.Length > 1)
                 {
-                    obj.inquiryClient.IpAddress = addr[0];
-                    obj.inquiryClient.TcpPort = int.Parse(addr[1]);
+                    worker.inquiryClient.IpAddress = addr[0];
+                    worker.inquiryClient.TcpPort = int.Parse(addr[1]);
                 }
                 else
                 {
-                    obj.inquiryClient.IpAddress = addr[0];
-                    obj.inquiryClient.TcpPort = 1362;
+                    worker.inquiryClient.IpAddress = addr[0];
+                    worker.inquiryClient.TcpPort = 1362;
                 }
             }
             else if (ConType == 2)
             {
-                obj.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Com;
-                obj.inquiryClient.PortName = Com;
+                worker.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Com;
+                worker.inquiryClient.PortName = Com;
             }
 
-            obj.inquiryClient.Amount = obj.Amount.ToString();
-            obj.inquiryClient.AddResponseHandler(new PosTerminalConnection.ResponseHandler(OnTerminalResponse));
+            worker.inquiryClient.Amount = worker.Amount.ToString();
+            worker.inquiryClient.AddResponseHandler(new PosTerminalConnection.ResponseHandler(OnTerminalResponse));
 
-            Thread mm = new Thread(obj.RunInquiry);
-            mm.Start();
+            new Thread(worker.RunInquiry).Start();
         }
 
-        private void OnTerminalResponse(string o)
+        private void OnTerminalResponse(string response)
         {
-            ReturnResult(o);
+            ReturnResult(response);
         }
 
-        void SendToVPCPOS(double o)
+        void SendToVPCPOS(double price)
         {
-            VpcPosSaleWorker obj = new VpcPosSaleWorker();
-            obj.Owner = this;
-            obj.Amount = o;
+            VpcPosSaleWorker worker = new VpcPosSaleWorker();
+            worker.Owner = this;
+            worker.Amount = price;
 
-            Thread mm = new Thread(obj.RunVpcPosSale);
-            mm.Start();
+            new Thread(worker.RunVpcPosSale).Start();
         }
 
         private sealed class PurchaseWorker
@@ -728,11 +716,11 @@ namespace ValdaLor.Classes
             {
                 if (Amount < 0)
                 {
-                    Owner.newPerson.ConnectionTest();
+                    Owner.pcPosFactory.ConnectionTest();
                     return;
                 }
 
-                Owner.newPerson.PcStarterPurchase(Amount.ToString(Streams.GetString(-1623384179 ^ -1623384539)), "", "", "", "", "", "", -1, null, -1L);
+                Owner.pcPosFactory.PcStarterPurchase(Amount.ToString(Streams.GetString(-1623384179 ^ -1623384539)), "", "", "", "", "", "", -1, null, -1L);
             }
         }
 
@@ -852,7 +840,7 @@ namespace ValdaLor.Classes
                     Filter = Path.GetFileName(fileName),
                     EnableRaisingEvents = true
                 };
-                Owner.resultWatcher.Changed += Owner.w_Created;
+                Owner.resultWatcher.Changed += Owner.ResultWatcher_Changed;
 
                 string request = string.Concat(Streams.GetString(1898552663 ^ 1898555861), Amount.ToString());
                 if (Owner.ConType == 3)
