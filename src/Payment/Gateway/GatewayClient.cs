@@ -114,35 +114,33 @@ namespace Payment.Gateway
                     text = text + pair.Key.PadLeft(2, ' ') + pair.Value.Length.ToString().PadLeft(3, '0') + pair.Value;
                 }
             }
-            if (!(string.IsNullOrEmpty(GetExtraParams())))
+            if (!string.IsNullOrEmpty(GetExtraParams()))
             {
-                SetExtraParams(GetExtraParams().Replace(char.ConvertFromUtf32(13), char.ConvertFromUtf32(10)));
-                string[] strArray = GetExtraParams().Split(new char[]{'\n'});
-                foreach (string str3 in strArray)
+                SetExtraParams(GetExtraParams().Replace("\r", "\n"));
+                string[] lines = GetExtraParams().Split('\n');
+                foreach (string line in lines)
                 {
-                    string str2 = "";
-                    char[] separator = new char[]{char.Parse("=")};
-                    string[] strArray2 = str3.Split(separator);
-                    if (strArray2.Length == 2)
+                    string entry = "";
+                    string[] pair = line.Split('=');
+                    if (pair.Length == 2)
                     {
-                        str2 = str2 + char.ConvertFromUtf32(31).PadLeft(2, ' ') + strArray2[0].Length.ToString().PadLeft(3, '0') + strArray2[0] + char.ConvertFromUtf32(32).PadLeft(2, ' ') + strArray2[1].Length.ToString().PadLeft(3, '0') + strArray2[1];
-                        text = text + char.ConvertFromUtf32(43).PadLeft(2, ' ') + str2.Length.ToString().PadLeft(3, '0') + str2;
+                        entry = entry + char.ConvertFromUtf32(31).PadLeft(2, ' ') + pair[0].Length.ToString().PadLeft(3, '0') + pair[0] + char.ConvertFromUtf32(32).PadLeft(2, ' ') + pair[1].Length.ToString().PadLeft(3, '0') + pair[1];
+                        text = text + char.ConvertFromUtf32(43).PadLeft(2, ' ') + entry.Length.ToString().PadLeft(3, '0') + entry;
                     }
                 }
             }
-            if (!(string.IsNullOrEmpty(GetOptionalParams())))
+            if (!string.IsNullOrEmpty(GetOptionalParams()))
             {
-                SetOptionalParams(GetOptionalParams().Replace(char.ConvertFromUtf32(13), char.ConvertFromUtf32(10)));
-                string[] strArray3 = GetOptionalParams().Split(new char[]{'\n'});
-                foreach (string str5 in strArray3)
+                SetOptionalParams(GetOptionalParams().Replace("\r", "\n"));
+                string[] lines = GetOptionalParams().Split('\n');
+                foreach (string line in lines)
                 {
-                    string str4 = "";
-                    char[] chArray2 = new char[]{char.Parse("=")};
-                    string[] strArray4 = str5.Split(chArray2);
-                    if (strArray4.Length == 2)
+                    string entry = "";
+                    string[] pair = line.Split('=');
+                    if (pair.Length == 2)
                     {
-                        str4 = str4 + "Basket_entry".PadLeft(2, ' ') + strArray4[0].Length.ToString().PadLeft(3, '0') + strArray4[0] + "Basket_price".PadLeft(2, ' ') + strArray4[1].Length.ToString().PadLeft(3, '0') + strArray4[1];
-                        text = text + "PE".PadLeft(2, ' ') + str4.Length.ToString().PadLeft(3, '0') + str4;
+                        entry = entry + "Basket_entry".PadLeft(2, ' ') + pair[0].Length.ToString().PadLeft(3, '0') + pair[0] + "Basket_price".PadLeft(2, ' ') + pair[1].Length.ToString().PadLeft(3, '0') + pair[1];
+                        text = text + "PE".PadLeft(2, ' ') + entry.Length.ToString().PadLeft(3, '0') + entry;
                     }
                 }
             }
@@ -173,10 +171,10 @@ namespace Payment.Gateway
                 if (serialPort == null)
                 {
                     serialPort = new SerialPort(GetPortName(), 19200);
-                    serialPort.DataReceived += new SerialDataReceivedEventHandler(OnSerialDataReceived);
+                    serialPort.DataReceived += OnSerialDataReceived;
                     serialPort.RtsEnable = false;
                     serialPort.DtrEnable = false;
-                    serialPort.ReadTimeout = 0x2ee0;
+                    serialPort.ReadTimeout = 12000;
                 }
                 else
                 {
@@ -227,13 +225,13 @@ namespace Payment.Gateway
         {
             try
             {
-                NetworkStream stream;
                 if (tcpClient != null)
                 {
                     tcpClient.Close();
                 }
                 tcpClient = new TcpClient(this.GetIpAddress(), this.GetTcpPort());
-                (stream = tcpClient.GetStream()).Write(requestBytes, 0, requestBytes.Length);
+                NetworkStream stream = tcpClient.GetStream();
+                stream.Write(requestBytes, 0, requestBytes.Length);
                 new Thread(() => ReadTcpResponse(stream)).Start();
             }
             catch (Exception exception)
@@ -277,7 +275,7 @@ namespace Payment.Gateway
                 }
                 else if (this.GetConnectionMode() == ConnectionMode.COMPort)
                 {
-                    SerialPort port = new SerialPort(this.GetPortName(), 0x4b00);
+                    SerialPort port = new SerialPort(this.GetPortName(), 19200);
                     port.Open();
                     if (port.IsOpen)
                     {
