@@ -79,8 +79,7 @@ namespace PosTerminalClient
                 _serialPort.DiscardInBuffer();
                 _serialPort.DiscardOutBuffer();
                 _received = "";
-                var str = BuildMessage(TransactionType);
-                var bytes = Encoding.ASCII.GetBytes(str);
+                var bytes = Encoding.ASCII.GetBytes(BuildMessage(TransactionType));
                 _serialPort.Write(bytes, 0, bytes.Length);
                 if (TransactionType == 2)
                 {
@@ -96,8 +95,7 @@ namespace PosTerminalClient
 
         private void OnSerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            var existing = _serialPort.ReadExisting();
-            _received += existing;
+            _received += _serialPort.ReadExisting();
             var novinPosResponse = ParseResponse(_received);
             // The rest of the reply is still to come, or the timer waits for the first reply of type 2.
             if (IsIncomplete(novinPosResponse) || _timer.Enabled)
@@ -145,13 +143,12 @@ namespace PosTerminalClient
                 _socket.Blocking = true;
                 _socket.SendTimeout = 1000;
                 _socket.ReceiveTimeout = 20000;
-                var s = BuildMessage(1);
-                var bytes = Encoding.ASCII.GetBytes(s);
+                var bytes = Encoding.ASCII.GetBytes(BuildMessage(1));
                 _socket.Send(bytes);
-                var numArray = new byte[1024];
+                var buffer = new byte[1024];
                 try
                 {
-                    var novinPosResponse = ReceiveResponse(numArray);
+                    var novinPosResponse = ReceiveResponse(buffer);
                     RaiseResponse(novinPosResponse.ResponseText);
                 }
                 catch (SocketException ex)
@@ -167,15 +164,13 @@ namespace PosTerminalClient
                 _socket.Blocking = true;
                 _socket.SendTimeout = 5000;
                 _socket.ReceiveTimeout = 20000;
-                var str = BuildMessage(2);
-                var bytes = Encoding.ASCII.GetBytes(str);
+                var bytes = Encoding.ASCII.GetBytes(BuildMessage(2));
                 _socket.Send(bytes);
-                var s = BuildMessage(1);
-                bytes = Encoding.ASCII.GetBytes(s);
-                var numArray = new byte[1024];
+                bytes = Encoding.ASCII.GetBytes(BuildMessage(1));
+                var buffer = new byte[1024];
                 try
                 {
-                    var novinPosResponse = ReceiveResponse(numArray);
+                    var novinPosResponse = ReceiveResponse(buffer);
                     if (!novinPosResponse.Valid || novinPosResponse.ResponseCode == 99)
                     {
                         RaiseResponse(novinPosResponse.ResponseText);
@@ -190,7 +185,7 @@ namespace PosTerminalClient
                     }
 
                     _socket.Send(bytes);
-                    novinPosResponse = ReceiveResponse(numArray);
+                    novinPosResponse = ReceiveResponse(buffer);
                     RaiseResponse(novinPosResponse.ResponseText);
                 }
                 catch (SocketException ex)
@@ -209,15 +204,15 @@ namespace PosTerminalClient
         }
 
         // Receives until the reply is whole, or the terminal closes the connection.
-        private NovinPosResponse ReceiveResponse(byte[] numArray)
+        private NovinPosResponse ReceiveResponse(byte[] buffer)
         {
             _received = "";
             var novinPosResponse = ParseResponse(_received);
             var numBytes = 1;
             while (numBytes > 0 && IsIncomplete(novinPosResponse))
             {
-                numBytes = _socket.Receive(numArray);
-                _received += Encoding.UTF8.GetString(numArray, 0, numBytes);
+                numBytes = _socket.Receive(buffer);
+                _received += Encoding.UTF8.GetString(buffer, 0, numBytes);
                 novinPosResponse = ParseResponse(_received);
             }
 
@@ -334,14 +329,12 @@ namespace PosTerminalClient
             _received = "";
             if (novinPosResponse.ResponseCode == 99)
             {
-                _timer.Stop();
                 RaiseResponse(novinPosResponse.ResponseText);
                 _serialPort.Close();
                 return;
             }
 
-            var str = BuildMessage(1);
-            var bytes = Encoding.ASCII.GetBytes(str);
+            var bytes = Encoding.ASCII.GetBytes(BuildMessage(1));
             _serialPort.Write(bytes, 0, bytes.Length);
         }
 
