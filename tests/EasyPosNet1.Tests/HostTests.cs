@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EasyPosNet1.Tests
 {
-    // J13, J14: the host program's part, as the example does it.
+    // The host program's part, as the example does it.
     [Collection("terminal")]
     public class HostTests
     {

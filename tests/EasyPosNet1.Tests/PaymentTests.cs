@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EasyPosNet1.Tests
 {
-    // J1, J3-J12: EasyPosNet1.exe pays through each device against the stand-in terminal.
+    // EasyPosNet1.exe pays through each device against the stand-in terminal.
     [Collection("terminal")]
     public class PaymentTests
     {

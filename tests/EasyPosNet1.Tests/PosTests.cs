@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EasyPosNet1.Tests
 {
-    // Pos in this process: J2, J4 and the return-code rule of device 3.
+    // Pos in this process: the checks before sending, device 2's library calls and device 3's return codes.
     [Collection("terminal")]
     public class PosTests
     {
