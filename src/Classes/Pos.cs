@@ -90,7 +90,7 @@ namespace ValdaLor.Classes
             this.mPOS17000.ListenPos(this);
 
             this.myMADAPos = new GatewayClient();
-            this.myMADAPos.AddResponseReceived(new GatewayClient.ResponseHandler(MassageToPos));
+            this.myMADAPos.AddResponseReceived(new GatewayClient.ResponseHandler(MessageToPos));
         }
 
         public static Pos CreateCopy()
@@ -629,7 +629,7 @@ namespace ValdaLor.Classes
             new Thread(worker.WriteRequestFile).Start();
         }
 
-        void MassageToPos(string response)
+        void MessageToPos(string response)
         {
             int code;
             if (!int.TryParse(myMADAPos.GetResponse().GetTrxnResp(), out code))
@@ -662,35 +662,35 @@ namespace ValdaLor.Classes
 
         void SendToWP1120(double price)
         {
-            InquiryWorker worker = new InquiryWorker();
+            WP1120SaleWorker worker = new WP1120SaleWorker();
             worker.Amount = price;
-            worker.inquiryClient = new PosTerminalConnection();
+            worker.Connection = new PosTerminalConnection();
 
             if (ConType == 1)
             {
-                worker.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Tcpip;
+                worker.Connection.Transport = PosTerminalConnection.ConnectionKind.Tcpip;
                 string[] addr = GetIPPort(IP);
                 if (addr.Length > 1)
                 {
-                    worker.inquiryClient.IpAddress = addr[0];
-                    worker.inquiryClient.TcpPort = int.Parse(addr[1]);
+                    worker.Connection.IpAddress = addr[0];
+                    worker.Connection.TcpPort = int.Parse(addr[1]);
                 }
                 else
                 {
-                    worker.inquiryClient.IpAddress = addr[0];
-                    worker.inquiryClient.TcpPort = 1362;
+                    worker.Connection.IpAddress = addr[0];
+                    worker.Connection.TcpPort = 1362;
                 }
             }
             else if (ConType == 2)
             {
-                worker.inquiryClient.Transport = PosTerminalConnection.ConnectionKind.Com;
-                worker.inquiryClient.PortName = Com;
+                worker.Connection.Transport = PosTerminalConnection.ConnectionKind.Com;
+                worker.Connection.PortName = Com;
             }
 
-            worker.inquiryClient.Amount = worker.Amount.ToString();
-            worker.inquiryClient.AddResponseHandler(new PosTerminalConnection.ResponseHandler(OnTerminalResponse));
+            worker.Connection.Amount = worker.Amount.ToString();
+            worker.Connection.AddResponseHandler(new PosTerminalConnection.ResponseHandler(OnTerminalResponse));
 
-            new Thread(worker.RunInquiry).Start();
+            new Thread(worker.RunWP1120Sale).Start();
         }
 
         private void OnTerminalResponse(string response)
@@ -977,21 +977,21 @@ namespace ValdaLor.Classes
             }
         }
 
-        private sealed class InquiryWorker
+        private sealed class WP1120SaleWorker
         {
             public double Amount;
-            public PosTerminalConnection inquiryClient;
+            public PosTerminalConnection Connection;
 
-            internal void RunInquiry()
+            internal void RunWP1120Sale()
             {
                 if (Amount < 0)
                 {
-                    inquiryClient.Amount = Streams.GetString(-1623384179 ^ -1623381409);
-                    inquiryClient.Send();
+                    Connection.Amount = Streams.GetString(-1623384179 ^ -1623381409);
+                    Connection.Send();
                     return;
                 }
 
-                inquiryClient.Send();
+                Connection.Send();
             }
         }
 
