@@ -145,10 +145,9 @@ namespace PosTerminalClient
                 _socket.ReceiveTimeout = 20000;
                 var bytes = Encoding.ASCII.GetBytes(BuildMessage(1));
                 _socket.Send(bytes);
-                var buffer = new byte[1024];
                 try
                 {
-                    var novinPosResponse = ReceiveResponse(buffer);
+                    var novinPosResponse = ReceiveResponse();
                     RaiseResponse(novinPosResponse.ResponseText);
                 }
                 catch (SocketException ex)
@@ -167,10 +166,9 @@ namespace PosTerminalClient
                 var bytes = Encoding.ASCII.GetBytes(BuildMessage(2));
                 _socket.Send(bytes);
                 bytes = Encoding.ASCII.GetBytes(BuildMessage(1));
-                var buffer = new byte[1024];
                 try
                 {
-                    var novinPosResponse = ReceiveResponse(buffer);
+                    var novinPosResponse = ReceiveResponse();
                     if (!novinPosResponse.Valid || novinPosResponse.ResponseCode == 99)
                     {
                         RaiseResponse(novinPosResponse.ResponseText);
@@ -185,7 +183,7 @@ namespace PosTerminalClient
                     }
 
                     _socket.Send(bytes);
-                    novinPosResponse = ReceiveResponse(buffer);
+                    novinPosResponse = ReceiveResponse();
                     RaiseResponse(novinPosResponse.ResponseText);
                 }
                 catch (SocketException ex)
@@ -204,17 +202,19 @@ namespace PosTerminalClient
         }
 
         // Receives until the reply is whole, or the terminal closes the connection.
-        private NovinPosResponse ReceiveResponse(byte[] buffer)
+        private NovinPosResponse ReceiveResponse()
         {
+            var buffer = new byte[1024];
             _received = "";
-            var novinPosResponse = ParseResponse(_received);
-            var numBytes = 1;
-            while (numBytes > 0 && IsIncomplete(novinPosResponse))
+            NovinPosResponse novinPosResponse;
+            int numBytes;
+            do
             {
                 numBytes = _socket.Receive(buffer);
                 _received += Encoding.UTF8.GetString(buffer, 0, numBytes);
                 novinPosResponse = ParseResponse(_received);
             }
+            while (numBytes > 0 && IsIncomplete(novinPosResponse));
 
             return novinPosResponse;
         }
